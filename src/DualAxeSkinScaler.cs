@@ -63,8 +63,8 @@ namespace NewDualAxesMod
                     float sl = NewDualAxesPlugin.GetBoneWorldScale(bones, il);
                     // The bind pose index is clamped on its own because bindposes may be shorter
                     // than bones.
-                    Matrix4x4 hr = NewDualAxesPlugin.BuildHandToMeshMatrix(bind[Mathf.Clamp(ir, 0, bind.Length-1)], sr, RightMesh, TargetWorldLength, right:true, bones[ir]);
-                    Matrix4x4 hl = NewDualAxesPlugin.BuildHandToMeshMatrix(bind[Mathf.Clamp(il, 0, bind.Length-1)], sl, LeftMesh, TargetWorldLength, right:false, bones[il]);
+                    Matrix4x4 hr = NewDualAxesPlugin.BuildHandToMeshMatrix(bind[Mathf.Clamp(ir, 0, bind.Length-1)], sr, RightMesh, TargetWorldLength, isRightHand:true, bones[ir]);
+                    Matrix4x4 hl = NewDualAxesPlugin.BuildHandToMeshMatrix(bind[Mathf.Clamp(il, 0, bind.Length-1)], sl, LeftMesh, TargetWorldLength, isRightHand:false, bones[il]);
                     // Only this renderer gets the combined mesh, which is named after the prefab.
                     existingSkinned.sharedMesh = NewDualAxesPlugin.AssembleDualSkinnedMesh(PrefabName + "_LiveDualSkinnedMesh", RightMesh, hr, ir, LeftMesh, hl, il, bind);
                 }

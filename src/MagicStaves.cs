@@ -44,7 +44,7 @@ namespace NewDualAxesMod
                 m_duration = m_nview.GetZDO().GetFloat("cwp_dur", MagicStavesModule.SwampCloudDuration != null ? MagicStavesModule.SwampCloudDuration.Value : 8f);
                 m_radius = MagicStavesModule.SwampCloudRadius != null ? MagicStavesModule.SwampCloudRadius.Value : 7.2f;
                 m_charMask = LayerMask.GetMask("character", "character_net", "character_ghost", "hitbox", "character_noenv");
-                SwampMiasmaProjectile.SpawnImpactDetonation(transform.position + Vector3.up * 0.25f, transform.position, isHostCloudCall: false);
+                SwampMiasmaProjectile.SpawnImpactDetonation(transform.position + Vector3.up * 0.25f, transform.position, spawnNetworkedEffectList: false);
                 BuildCloudVisuals();
             }
         }
@@ -73,7 +73,7 @@ namespace NewDualAxesMod
             m_bonusEnchantDps = bonusEnchant;
             m_bonusEnchantDps.Modify(powerMul);
             m_charMask = LayerMask.GetMask("character", "character_net", "character_ghost", "hitbox", "character_noenv");
-            SwampMiasmaProjectile.SpawnImpactDetonation(impactPt, transform.position, isHostCloudCall: true);
+            SwampMiasmaProjectile.SpawnImpactDetonation(impactPt, transform.position, spawnNetworkedEffectList: true);
             BuildCloudVisuals();
             // The first tick lands at impact instead of half a second later.
             DoMiasmaTick();

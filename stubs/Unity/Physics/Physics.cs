@@ -1,0 +1,167 @@
+// Stand-in for Unity's Physics queries (raycasts, sphere casts, overlaps) with Ray, RaycastHit and QueryTriggerInteraction.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+
+    public struct Ray
+    {
+        private Vector3 m_Origin;
+        private Vector3 m_Direction;
+
+        public Ray(Vector3 origin, Vector3 direction)
+        {
+            m_Origin = origin;
+            m_Direction = direction.normalized;
+        }
+
+        public Vector3 origin { get => m_Origin; set => m_Origin = value; }
+        public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
+        public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
+        public override string ToString() => "Origin: " + m_Origin + ", Dir: " + m_Direction;
+    }
+
+    public struct RaycastHit
+    {
+        internal Collider m_Collider;
+
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider => m_Collider;
+        public Transform transform => m_Collider != null ? m_Collider.transform : null;
+        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
+        public int triangleIndex => -1;
+        public Vector3 barycentricCoordinate { get; set; }
+    }
+
+    public static class Physics
+    {
+        public const int IgnoreRaycastLayer = 1 << 2;
+        public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
+        public const int AllLayers = ~0;
+        private const float Inf = float.PositiveInfinity;
+        private const QueryTriggerInteraction UG = QueryTriggerInteraction.UseGlobal;
+
+        public static bool queriesHitTriggers { get; set; } = true;
+        public static bool queriesHitBackfaces { get; set; }
+        public static bool autoSyncTransforms { get; set; }
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+
+        public static void SyncTransforms() { }
+        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { }
+
+        private static List<(Collider, Shape)> Candidates(int layerMask, QueryTriggerInteraction q)
+        {
+            bool triggers = q == QueryTriggerInteraction.Collide || (q == UG && queriesHitTriggers);
+            var list = new List<(Collider, Shape)>();
+            foreach (GameObject go in EngineLoop.LiveObjects())
+            {
+                if (!go.activeInHierarchy || (uint)go.layer > 31 || (layerMask & (1 << go.layer)) == 0) continue;
+                foreach (Collider c in go.GetComponents<Collider>())
+                    if (c.enabled && (triggers || !c.isTrigger) && c.TryShape(out Shape s)) list.Add((c, s));
+            }
+            return list;
+        }
+
+        // Sphere of radius r (0 = ray) swept along direction; start overlaps reported at distance 0 if asked.
+        private static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float r, float maxDistance, int layerMask, QueryTriggerInteraction q, bool startOverlaps)
+        {
+            var hits = new List<RaycastHit>();
+            float len = direction.magnitude;
+            if (len < 1e-12f || float.IsNaN(maxDistance) || maxDistance < 0f || float.IsNaN(len)) return hits;
+            Vector3 d = direction / len;
+            foreach ((Collider c, Shape s) in Candidates(layerMask, q))
+            {
+                int res = Geom.Cast(c, s, origin, d, r, maxDistance, out RaycastHit h);
+                if (res == 1) hits.Add(h);
+                else if (res == 2 && startOverlaps) hits.Add(new RaycastHit { point = Vector3.zero, normal = -d, distance = 0f, m_Collider = c });
+            }
+            return hits;
+        }
+
+        private static bool Nearest(List<RaycastHit> hits, out RaycastHit hitInfo)
+        {
+            hitInfo = default;
+            if (hits.Count == 0) return false;
+            hitInfo = hits[0];
+            foreach (RaycastHit h in hits) if (h.distance < hitInfo.distance) hitInfo = h;
+            return true;
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
+            => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
+            => Nearest(Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
+
+        public static bool Raycast(Ray ray, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
+            => Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
+            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
+            => Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
+
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
+            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
+            => Fill(RaycastAll(ray, maxDistance, layerMask, queryTriggerInteraction), results);
+
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
+            => Fill(RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
+
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
+            => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
+
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
+        {
+            Vector3 d = end - start;
+            return Raycast(start, d, out hitInfo, d.magnitude, layerMask, queryTriggerInteraction);
+        }
+
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
+            => Nearest(Cast(origin, direction, Math.Abs(radius), maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
+
+        public static bool SphereCast(Ray ray, float radius, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
+            => SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
+            => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
+            => Cast(origin, direction, Math.Abs(radius), maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
+
+        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
+            => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
+            => Fill(SphereCastAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);
+
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
+        {
+            var list = new List<Collider>();
+            foreach ((Collider c, Shape s) in Candidates(layerMask, queryTriggerInteraction))
+                if (Geom.Overlaps(s, position, Math.Abs(radius))) list.Add(c);
+            return list.ToArray();
+        }
+
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
+            => Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
+
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
+            => OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
+
+        private static int Fill<T>(T[] src, T[] dst)
+        {
+            int n = Math.Min(src.Length, dst.Length);
+            Array.Copy(src, dst, n);
+            return n;
+        }
+    }
+}
