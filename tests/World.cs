@@ -4,6 +4,7 @@ using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -20,6 +21,9 @@ public sealed class World : ILogListener
     public static string Root { get; private set; }
     public static readonly List<string> Log = new List<string>();
     public static readonly List<string> UnityErrors = new List<string>();
+    /// <summary>Every hit a character handled (after its resistances), with the character.</summary>
+    public static readonly List<(Character target, HitData hit)> Hits = new List<(Character, HitData)>();
+    private static readonly List<GameObject> s_spawned = new List<GameObject>();
     public static Player Player { get; private set; }
 
     public World()
@@ -32,10 +36,13 @@ public sealed class World : ILogListener
         foreach (string dll in new[] { "Jotunn.dll", "NewDualAxesMod.dll" })
             File.Copy(Path.Combine(AppContext.BaseDirectory, dll), Path.Combine(Paths.PluginPath, dll), true);
         Chainloader.Start();
+        new Harmony("tests.recorder").Patch(AccessTools.Method(typeof(Character), "RPC_Damage"), postfix: new HarmonyMethod(typeof(World), nameof(RecordHit)));
         VanillaGame.Boot();
         Player = Game.instance.SpawnPlayer(Vector3.zero);
         Frames(0.1f);
     }
+
+    private static void RecordHit(Character __instance, HitData hit) => Hits.Add((__instance, hit));
 
     public static string ConfigPath => Path.Combine(Paths.ConfigPath, Guid + ".cfg");
 
@@ -46,8 +53,67 @@ public sealed class World : ILogListener
 
     public static GameObject Prefab(string name) => ZNetScene.instance.GetPrefab(name);
 
+    /// <summary>An instance of the prefab in the world; it is removed by the next Reset.</summary>
     public static T Spawn<T>(string prefab, Vector3 position) where T : Component
-        => UnityEngine.Object.Instantiate(Prefab(prefab), position, Quaternion.identity).GetComponent<T>();
+    {
+        GameObject go = UnityEngine.Object.Instantiate(Prefab(prefab), position, Quaternion.identity);
+        s_spawned.Add(go);
+        return go.GetComponent<T>();
+    }
+
+    /// <summary>Removes what earlier tests spawned and puts the player back: at the origin facing +Z, full
+    /// health, no eitr, nothing carried or equipped, no status effects, no buttons held.</summary>
+    public static void Reset()
+    {
+        ZInput.SetButton("Attack", false);
+        foreach (GameObject go in s_spawned)
+            if (go != null) UnityEngine.Object.Destroy(go);
+        s_spawned.Clear();
+        Player.UnequipAllItems();
+        Player.GetInventory().RemoveAll();
+        Player.GetSEMan().GetStatusEffects().Clear();
+        Player.transform.position = Vector3.zero;
+        Player.transform.rotation = Quaternion.identity;
+        Player.SetLookDir(Vector3.forward);
+        Player.SetMoveDir(Vector3.zero);
+        Player.SetHealth(Player.GetMaxHealth());
+        Player.SetMaxEitr(0f, false);
+        Frames(0.6f);
+        Hits.Clear();
+    }
+
+    /// <summary>The item at the quality, in the player's inventory.</summary>
+    public static ItemDrop.ItemData Give(string prefab, int quality = 1)
+    {
+        GameObject go = ObjectDB.instance.GetItemPrefab(prefab);
+        ItemDrop.ItemData item = go.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = go;
+        item.m_quality = quality;
+        Player.GetInventory().AddItem(item);
+        return item;
+    }
+
+    public static ItemDrop.ItemData Equip(string prefab, int quality = 1)
+    {
+        ItemDrop.ItemData item = Give(prefab, quality);
+        Player.EquipItem(item);
+        return item;
+    }
+
+    public static void SetEitr(float eitr)
+    {
+        Player.SetMaxEitr(eitr, false);
+        Player.AddEitr(eitr);
+    }
+
+    /// <summary>Holds the attack button for the given time, then releases it for one frame.</summary>
+    public static void Attack(float holdSeconds = 0.02f)
+    {
+        ZInput.SetButton("Attack", true);
+        Frames(holdSeconds);
+        ZInput.SetButton("Attack", false);
+        Frames(0.02f);
+    }
 }
 
 [CollectionDefinition("World")]

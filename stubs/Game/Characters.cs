@@ -298,6 +298,15 @@ public class Humanoid : Character
         SetupVisEquipment(m_visEquipment, false);
     }
 
+    public void UnequipAllItems()
+    {
+        foreach (ItemDrop.ItemData item in new[] { m_rightItem, m_leftItem, m_hiddenRightItem, m_hiddenLeftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem })
+            UnequipItem(item);
+        m_hiddenRightItem = null;
+        m_hiddenLeftItem = null;
+        SetupVisEquipment(m_visEquipment, false);
+    }
+
     /// <summary>Puts the hand items away onto the back.</summary>
     public void HideHandItems()
     {
