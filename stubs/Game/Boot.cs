@@ -282,7 +282,7 @@ public static class VanillaGame
         r.m_resources = new[]
         {
             new Piece.Requirement { m_resItem = ItemOf(metal), m_amount = 10 + 5 * tier, m_amountPerLevel = 5 },
-            new Piece.Requirement { m_resItem = ItemOf("Upgrader" + tier + "Weapon"), m_amount = 1, m_amountPerLevel = 0, m_recover = false, m_upgraderResource = true }
+            new Piece.Requirement { m_resItem = ItemOf("Upgrader" + tier + "Weapon"), m_amount = 1, m_amountPerLevel = 1, m_recover = false, m_upgraderResource = true }
         };
         s_recipes.Add(r);
     }
