@@ -453,7 +453,8 @@ public static class VanillaGame
         Mesh blade = Boxes("berzerkr_blade", (new Vector3(0f, 0.05f, 0f), new Vector3(0.04f, 0.5f, 0.04f)), (new Vector3(0f, 0.25f, 0.09f), new Vector3(0.02f, 0.14f, 0.16f)));
         Skin(skin, "axes_skinned", bones, (Array.IndexOf(RigBones, "RightHand"), blade), (Array.IndexOf(RigBones, "LeftHand"), blade));
         Mesh worldMesh = WeaponMesh("AxeBerzerkr_world", 0.7f);
-        Child(axe, "axe_left", worldMesh, s_itemMaterial).transform.localPosition = new Vector3(0.2f, 0f, 0f);
+        foreach (GameObject holder in new[] { axe, axe.transform.Find("attach").gameObject, axe.transform.Find("attach_back").gameObject })
+            Child(holder, "axe_left", worldMesh, s_itemMaterial).transform.localPosition = new Vector3(0.2f, 0f, 0f);
     }
 
     private static void Creature(string name, string token, Character.Faction faction, float health, float radius, bool boss, HitData.DamageModifiers mods)

@@ -513,7 +513,7 @@ public class MonsterAI : BaseAI
 {
     public float m_followDistance = 3f;
     private GameObject m_follow;
-    private bool m_huntPlayer;
+    [SerializeField] private bool m_huntPlayer;
     private Character m_targetCreature;
 
     public void SetFollowTarget(GameObject go) => m_follow = go;
