@@ -48,6 +48,17 @@ public class StartTests
     }
 
     [Fact]
+    public void DestroyingThePluginRemovesItsPatchesAndLoadingItAgainRestoresThem()
+    {
+        int Owned() => Harmony.GetAllPatchedMethods().Sum(m => Harmony.GetPatchInfo(m).Owners.Count(o => o == World.Guid));
+        int patched = Owned();
+        UnityEngine.Object.DestroyImmediate(BepInEx.Bootstrap.Chainloader.ManagerObject.GetComponent<NewDualAxesPlugin>());
+        Assert.Equal(0, Owned());
+        BepInEx.Bootstrap.Chainloader.ManagerObject.AddComponent<NewDualAxesPlugin>();
+        Assert.Equal(patched, Owned());
+    }
+
+    [Fact]
     public void AnEditedConfigEntryShowsInTheRegisteredItem()
     {
         Assert.Contains("Recipe = " + World.EditedStuffedNeckRecipe, File.ReadAllLines(World.ConfigPath));
