@@ -771,7 +771,7 @@ namespace NewDualAxesMod
                     }
 
                     // Alpha is 1 at the center (r below 0.08) and falls to 0 by r 0.94.
-                    float edge = 1f - Mathf.SmoothStep(0.08f, 0.94f, r);
+                    float edge = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.08f, 0.94f, r));
                     float alpha = Mathf.Clamp01(edge * edge);
                     float whiteBoost = Mathf.Lerp(0.82f, 1f, edge);
                     pixels[y * 64 + x] = new Color(whiteBoost, whiteBoost, whiteBoost, alpha);
@@ -847,12 +847,12 @@ namespace NewDualAxesMod
                 // matching the crescent mesh's UVs.
                 float v = y / 63f;
                 // Fades the last 8% before the outer edge.
-                float vEdge = 1f - Mathf.SmoothStep(0.92f, 1.0f, v);
+                float vEdge = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.92f, 1.0f, v));
                 // Alpha rises from 0 at the inner edge to full at v 0.86.
-                float vLead = Mathf.Pow(Mathf.SmoothStep(0f, 0.86f, v), 1.35f);
+                float vLead = Mathf.Pow(Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, 0.86f, v)), 1.35f);
                 float vEnvelope = vLead * vEdge;
                 // Whitening starts past v 0.6, toward the leading edge.
-                float tipFade = Mathf.SmoothStep(0.6f, 0.9f, v) * vEdge;
+                float tipFade = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.6f, 0.9f, v)) * vEdge;
 
                 for (int x = 0; x < 128; x++)
                 {
