@@ -10,6 +10,12 @@ public class BloodDominionTests
     private static float BloodMagic => World.Player.GetSkills().GetSkill(Skills.SkillType.BloodMagic) is var s ? s.m_level * 1000f + s.m_accumulator : 0f;
     private static bool HasHalo(Character c) => c.transform.Find("BloodDominionHalo") != null;
 
+    private static void Arm(int quality, float eitr)
+    {
+        World.Equip("StaffBlackForest", quality);
+        World.SetEitr(eitr);
+    }
+
     /// <summary>Aims the player's eye at the point and casts once with the equipped staff.</summary>
     private static void CastAt(Vector3 point)
     {
@@ -22,8 +28,7 @@ public class BloodDominionTests
     public void TheBoltDominatesTheCreatureItHitsUntilTheTimeRunsOut()
     {
         World.Reset();
-        World.Equip("StaffBlackForest");
-        World.SetEitr(100f);
+        Arm(1, 100f);
         var grey = World.Spawn<Character>("Greydwarf", new Vector3(0f, 0f, 8f));
         var ai = grey.GetComponent<MonsterAI>();
         float skill = BloodMagic;
@@ -59,8 +64,7 @@ public class BloodDominionTests
     public void TheBoltFlies28mPerSecondFor2Point2Seconds()
     {
         World.Reset();
-        World.Equip("StaffBlackForest");
-        World.SetEitr(200f);
+        Arm(1, 200f);
         var beyond = World.Spawn<Character>("Deer", new Vector3(-3f, 0f, 63f));
         var within = World.Spawn<Character>("Deer", new Vector3(3f, 0f, 60f));
         CastAt(beyond.GetCenterPoint());
@@ -75,8 +79,7 @@ public class BloodDominionTests
     public void TheAllyCapFollowsTheStaffQualityAndReleasesTheOldest()
     {
         World.Reset();
-        World.Equip("StaffBlackForest");
-        World.SetEitr(200f);
+        Arm(1, 200f);
         var first = World.Spawn<Character>("Deer", new Vector3(-3f, 0f, 8f));
         var second = World.Spawn<Character>("Deer", new Vector3(3f, 0f, 8f));
         CastAt(first.GetCenterPoint());
@@ -87,8 +90,7 @@ public class BloodDominionTests
         Assert.Equal("Enemy dominated (30s | 1/1)", MessageHud.instance.m_msgQeue.Last().m_text);
 
         World.Reset();
-        World.Equip("StaffBlackForest", 3);
-        World.SetEitr(200f);
+        Arm(3, 200f);
         var deer = new[] { -4f, 0f, 4f }.Select(x => World.Spawn<Character>("Deer", new Vector3(x, 0f, 8f))).ToArray();
         foreach (Character d in deer) CastAt(d.GetCenterPoint());
         Assert.Equal("Enemy dominated (60s | 3/3)", MessageHud.instance.m_msgQeue.Last().m_text);
@@ -99,8 +101,7 @@ public class BloodDominionTests
     public void ABossIsNotDominatedAndOnlyTakesTheBaseHit()
     {
         World.Reset();
-        World.Equip("StaffBlackForest");
-        World.SetEitr(100f);
+        Arm(1, 100f);
         var boss = World.Spawn<Character>("Eikthyr", new Vector3(0f, 0f, 10f));
         MessageHud.instance.m_messageCenterText = "";
 
@@ -121,8 +122,7 @@ public class BloodDominionTests
     public void TheCloudOfABoltThatHitsTheGroundCapturesTheNearestHostileCreatureOnce()
     {
         World.Reset();
-        World.Equip("StaffBlackForest");
-        World.SetEitr(100f);
+        Arm(1, 100f);
         // Aimed at the ground 5 m ahead, the 0.28 m bolt touches it at z = 5 * (1 - 0.28 / 1.6) = 4.125.
         var cloud = new Vector3(0f, 0f, 4.125f);
         var tame = World.Spawn<Character>("Deer", cloud + new Vector3(0f, 0f, 0.9f));
@@ -144,8 +144,7 @@ public class BloodDominionTests
     public void ADominatedCreatureKeepsItsEnemyHudWhileWithin32m()
     {
         World.Reset();
-        World.Equip("StaffBlackForest");
-        World.SetEitr(100f);
+        Arm(1, 100f);
         var grey = World.Spawn<Character>("Greydwarf", new Vector3(0f, 0f, 6f));
         World.Attack();
         World.Frames(0.5f);
