@@ -50,9 +50,9 @@ public class BloodDominionTests
         Assert.Equal("Greydwarf (30s)", grey.GetHoverName());
         Assert.Empty(World.Hits);
 
-        World.Frames(10f);
+        World.Frames(10.5f);
         Assert.Equal("Greydwarf (20s)", grey.GetHoverName());
-        World.Frames(20f);
+        World.Frames(19.6f);
         Assert.False(grey.IsTamed());
         Assert.True(ai.IsAggravated());
         Assert.Null(ai.GetFollowTarget());
