@@ -90,6 +90,22 @@ public class WindMiasmaTests
     }
 
     [Fact]
+    public void AnImpactFlashFadesAndThenRemovesItself()
+    {
+        World.Reset();
+        Creature("Deer", new Vector3(0f, 0f, 3f));
+        Cast("StaffMeadows");
+        for (int i = 0; i < 20 && Object.FindObjectOfType<TransientFlashLight>() == null; i++) World.Frames(0.02f);
+        TransientFlashLight flash = Object.FindObjectOfType<TransientFlashLight>();
+        Light light = flash.GetComponent<Light>();
+        float start = light.intensity;
+        World.Frames(0.1f);
+        Assert.InRange(light.intensity, 0.01f, start - 0.1f);
+        World.Frames(0.5f);
+        Assert.True(flash == null && light == null);
+    }
+
+    [Fact]
     public void WindBladeTextureReachesFullAlphaMidArc()
     {
         World.Reset();

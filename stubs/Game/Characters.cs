@@ -31,7 +31,6 @@ public class Character : MonoBehaviour, IDestructible
     private Vector3 m_moveDir;
     private Vector3 m_lookDir;
     private Vector3 m_pushForce;
-    private Vector3 m_currentVel;
     private bool m_tamed;
     private float m_localHealth;
 
@@ -58,9 +57,8 @@ public class Character : MonoBehaviour, IDestructible
         if (IsDead()) return;
         float speed = m_speed;
         m_seman.ApplyStatusEffectSpeedMods(ref speed);
-        m_currentVel = m_moveDir * speed + m_pushForce;
+        transform.position += (m_moveDir * speed + m_pushForce) * dt;
         m_pushForce = Vector3.Lerp(m_pushForce, Vector3.zero, Mathf.Clamp01(dt * 5f));
-        transform.position += m_currentVel * dt;
         if (m_moveDir.sqrMagnitude > 0.01f) transform.rotation = Quaternion.LookRotation(m_moveDir);
     }
 
@@ -99,7 +97,6 @@ public class Character : MonoBehaviour, IDestructible
 
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
     public Vector3 GetMoveDir() => m_moveDir;
-    public Vector3 GetVelocity() => m_currentVel;
     public void SetLookDir(Vector3 dir) => m_lookDir = dir.normalized;
     public Vector3 GetLookDir() => m_lookDir;
     public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * 1.6f;
@@ -201,7 +198,6 @@ public class Humanoid : Character
     protected ItemDrop.ItemData m_shoulderItem;
     protected ItemDrop.ItemData m_utilityItem;
     protected ItemDrop.ItemData m_trinketItem;
-    protected Attack m_currentAttack;
     protected float m_attackDrawTime;
     private float m_attackTimer;
 
@@ -231,7 +227,6 @@ public class Humanoid : Character
         if (attack == null) return false;
         attack = attack.Clone();
         if (!attack.Start(this, weapon, GetAttackDrawPercentage())) return false;
-        m_currentAttack = attack;
         m_attackTimer = attack.m_attackDuration;
         return true;
     }
@@ -426,7 +421,6 @@ public class Player : Humanoid
 
     public bool IsKnownMaterial(string name) => m_knownMaterial.Contains(name);
     public void AddKnownItem(ItemDrop.ItemData item) => m_knownMaterial.Add(item.m_shared.m_name);
-    public void AddKnownRecipe(Recipe recipe) => m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
 
     /// <summary>Enabled, known recipes whose station is in range.</summary>
@@ -520,7 +514,6 @@ public class MonsterAI : BaseAI
     public GameObject GetFollowTarget() => m_follow;
     public void SetHuntPlayer(bool hunt) => m_huntPlayer = hunt;
     public bool HuntPlayer() => m_huntPlayer;
-    public Character GetTargetCreature() => m_targetCreature;
 
     public override void OnDamaged(Character attacker)
     {

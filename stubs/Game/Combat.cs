@@ -267,7 +267,6 @@ public class StatusEffect : ScriptableObject
     public virtual void UpdateStatusEffect(float dt) => m_time += dt;
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
     public void ResetTime() => m_time = 0f;
-    public float GetRemaningTime() => m_ttl - m_time;
     public virtual void ModifySpeed(float baseSpeed, ref float speed) { }
 }
 
@@ -313,9 +312,7 @@ public class SEMan
     }
 
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.Find(s => s.NameHash() == nameHash);
-    public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
-    public bool RemoveStatusEffect(int nameHash) => m_statusEffects.RemoveAll(s => s.NameHash() == nameHash) > 0;
 
     public void Update(float dt)
     {

@@ -67,11 +67,7 @@ public class ItemDrop : MonoBehaviour
         public float GetMaxDurability() => GetMaxDurability(m_quality);
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
         public float GetBlockPower(int quality) => m_shared.m_blockPower + Mathf.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
-        public float GetDeflectionForce(int quality) => m_shared.m_deflectionForce + Mathf.Max(0, quality - 1) * m_shared.m_deflectionForcePerLevel;
         public float GetWeight() => m_shared.m_weight * m_stack;
-
-        public bool IsWeapon() => m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon
-            || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Bow || m_shared.m_itemType == ItemType.Torch;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetDrawEitrDrain() => m_shared.m_attack != null ? m_shared.m_attack.m_drawEitrDrain : 0f;
@@ -195,8 +191,6 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out GameObject p) && p != null ? p : null;
 
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.Find(s => s != null && s.NameHash() == nameHash);
-
-    public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.Find(r => r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
 public class Recipe : ScriptableObject
@@ -309,8 +303,6 @@ public class Inventory
     }
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public int NrOfItems() => m_inventory.Count;
-    public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public void RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
     public void RemoveAll() => m_inventory.Clear();
 
@@ -393,18 +385,16 @@ public class Inventory
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Load(ZPackage pkg) => LoadItems(pkg);
+    public void Load(ZPackage pkg)
+    {
+        m_inventory.Clear();
+        ReadItems(pkg);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load(ZPackage pkg, bool keepExisting)
     {
         if (!keepExisting) m_inventory.Clear();
-        ReadItems(pkg);
-    }
-
-    private void LoadItems(ZPackage pkg)
-    {
-        m_inventory.Clear();
         ReadItems(pkg);
     }
 

@@ -31,8 +31,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public long UserID;
     public uint ID;
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public static readonly ZDOID None = default;
-    public bool IsNone() => UserID == 0 && ID == 0;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID o && Equals(o);
     public override int GetHashCode() => HashCode.Combine(UserID, ID);
@@ -66,28 +64,17 @@ public class ZDO
     public bool IsOwner() => m_owner == ZNet.GetUID();
 
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, float value) => m_values[hash] = value;
     public void Set(int hash, int value) => m_values[hash] = value;
     public void Set(int hash, bool value) => m_values[hash] = value ? 1 : 0;
-    public void Set(int hash, long value) => m_values[hash] = value;
-    public void Set(int hash, string value) => m_values[hash] = value;
     public void Set(int hash, Vector3 value) => m_values[hash] = value;
 
     private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object v) && v is T t ? t : defaultValue;
 
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue ? 1 : 0) != 0;
-    public long GetLong(string name, long defaultValue = 0) => Get(name.GetStableHashCode(), defaultValue);
-    public string GetString(string name, string defaultValue = "") => Get(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => Get(name.GetStableHashCode(), defaultValue);
 }
 
@@ -100,7 +87,6 @@ public class ZNet : MonoBehaviour
     private void Update() => m_netTime += Time.deltaTime;
 
     public double GetTimeSeconds() => m_netTime;
-    public bool IsServer() => true;
     public static long GetUID() => 1L;
 }
 
@@ -125,7 +111,6 @@ public class ZNetScene : MonoBehaviour
 
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
     internal void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
-    public int NrOfInstances() => m_instances.Count;
 
     /// <summary>Removes the object's ZDO and destroys it.</summary>
     public void Destroy(GameObject go)
@@ -141,7 +126,6 @@ public class ZNetView : MonoBehaviour
     public bool m_persistent;
     public bool m_distant;
     public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
     private ZDO m_zdo;
 
     /// <summary>An instance in the running scene gets a ZDO owned by this peer.</summary>
@@ -204,7 +188,6 @@ public class ZPackage
     }
 
     public byte[] GetArray() => m_stream.ToArray();
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     public void Write(int v) => m_writer.Write(v);
     public void Write(long v) => m_writer.Write(v);
