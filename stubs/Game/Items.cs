@@ -16,7 +16,6 @@ public struct Vector2i
 
 public class ItemDrop : MonoBehaviour
 {
-    public bool m_autoPickup = true;
     public GameObject m_pieceEnableObj;
     public GameObject m_pieceDisabledObj;
     public ItemData m_itemData = new ItemData();
@@ -303,7 +302,6 @@ public class Inventory
     }
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public void RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
     public void RemoveAll() => m_inventory.Clear();
 
     public bool HaveItem(string name, bool matchWorldLevel = true) => m_inventory.Exists(i => i.m_shared.m_name == name);

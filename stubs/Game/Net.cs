@@ -59,7 +59,6 @@ public class ZDO
         m_owner = owner;
     }
 
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == ZNet.GetUID();
 
@@ -216,5 +215,4 @@ public static class ZInput
 
     public static bool GetButton(string name) => s_buttons.TryGetValue(name, out var s) && s.down;
     public static bool GetButtonDown(string name) => s_buttons.TryGetValue(name, out var s) && s.down && s.changedFrame == Time.frameCount;
-    public static bool GetButtonUp(string name) => s_buttons.TryGetValue(name, out var s) && !s.down && s.changedFrame == Time.frameCount;
 }

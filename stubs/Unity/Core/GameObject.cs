@@ -225,7 +225,5 @@ namespace UnityEngine
         internal bool m_awoken;
         internal bool m_started;
         internal bool m_onEnableCalled;
-
-        public static void print(object message) => Debug.Log(message);
     }
 }

@@ -8,7 +8,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
 
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
     public enum Space { World, Self }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
@@ -18,8 +17,6 @@ namespace UnityEngine
         private readonly int m_instanceId = ++s_nextId;
         private string m_name = "";
         internal bool m_destroyed;
-
-        public HideFlags hideFlags { get; set; }
 
         public virtual string name
         {
@@ -121,7 +118,6 @@ namespace UnityEngine
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
         public static bool isPlaying => true;
-        public static string version => "stand-in";
 
         internal static void Log(LogType type, string message, string trace)
         {
@@ -132,7 +128,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Application.Log(LogType.Log, message?.ToString(), null);
         public static void LogWarning(object message) => Application.Log(LogType.Warning, message?.ToString(), null);
         public static void LogError(object message) => Application.Log(LogType.Error, message?.ToString(), null);
         public static void LogException(Exception exception) => Application.Log(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.ToString());

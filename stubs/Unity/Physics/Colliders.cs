@@ -10,25 +10,11 @@ namespace UnityEngine
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger { get => m_IsTrigger; set => m_IsTrigger = value; }
-        public float contactOffset { get; set; } = 0.01f;
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         internal bool IsLive => m_Enabled && !m_destroyed && gameObject != null && gameObject.activeInHierarchy;
 
         public Bounds bounds => IsLive && TryShape(out Shape s) ? Geom.BoundsOf(s) : new Bounds(Vector3.zero, Vector3.zero);
-
-        public Vector3 ClosestPoint(Vector3 position)
-        {
-            if (!TryShape(out Shape s) || Geom.CoreDistance(s, position) <= s.radius) return position;
-            Vector3 q = Geom.CoreClosest(s, position), v = position - q;
-            return q + v * (s.radius / v.magnitude);
-        }
-
-        public Vector3 ClosestPointOnBounds(Vector3 position)
-        {
-            Bounds b = bounds;
-            return Vector3.Max(b.min, Vector3.Min(b.max, position));
-        }
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -114,10 +100,8 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         [SerializeField] private Mesh m_Mesh;
-        [SerializeField] private bool m_Convex;
 
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
-        public bool convex { get => m_Convex; set => m_Convex = value; }
 
         internal override void OnAttached()
         {

@@ -19,7 +19,6 @@ namespace UnityEngine
 
         public Vector3 origin { get => m_Origin; set => m_Origin = value; }
         public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
-        public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
         public override string ToString() => "Origin: " + m_Origin + ", Dir: " + m_Direction;
     }
 
@@ -33,8 +32,6 @@ namespace UnityEngine
         public Collider collider => m_Collider;
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
         public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public int triangleIndex => -1;
-        public Vector3 barycentricCoordinate { get; set; }
     }
 
     public static class Physics
@@ -46,13 +43,7 @@ namespace UnityEngine
         private const QueryTriggerInteraction UG = QueryTriggerInteraction.UseGlobal;
 
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSyncTransforms { get; set; }
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-
-        public static void SyncTransforms() { }
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { }
 
         private static List<(Collider, Shape)> Candidates(int layerMask, QueryTriggerInteraction q)
         {
@@ -107,15 +98,6 @@ namespace UnityEngine
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
             => Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
 
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
-            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
-            => Fill(RaycastAll(ray, maxDistance, layerMask, queryTriggerInteraction), results);
-
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
-            => Fill(RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
-
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
             => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
 
@@ -140,28 +122,12 @@ namespace UnityEngine
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
             => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
-            => Fill(SphereCastAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);
-
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
         {
             var list = new List<Collider>();
             foreach ((Collider c, Shape s) in Candidates(layerMask, queryTriggerInteraction))
                 if (Geom.Overlaps(s, position, Math.Abs(radius))) list.Add(c);
             return list.ToArray();
-        }
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
-            => Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = UG)
-            => OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
-
-        private static int Fill<T>(T[] src, T[] dst)
-        {
-            int n = Math.Min(src.Length, dst.Length);
-            Array.Copy(src, dst, n);
-            return n;
         }
     }
 }

@@ -124,9 +124,7 @@ namespace UnityEngine
         }
 
         public void SetFloat(string name, float value) => Slot(name, 'f').vector = new Vector4(value, 0f, 0f, 0f);
-        public float GetFloat(string name) => Get(name, 'f').x;
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetVector(string name, Vector4 value) => Slot(name, 'c').vector = value;
         public Vector4 GetVector(string name) => Get(name, 'c');
         public void SetColor(string name, Color value) => SetVector(name, new Vector4(value.r, value.g, value.b, value.a));
@@ -140,22 +138,11 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => Slot(name, 't').texture = value;
         public Texture GetTexture(string name) => Find(name, 't')?.texture;
 
-        public string[] shaderKeywords
-        {
-            get => m_Keywords.ToArray();
-            set
-            {
-                m_Keywords.Clear();
-                if (value != null) foreach (string k in value) if (!m_Keywords.Contains(k)) m_Keywords.Add(k);
-            }
-        }
-
         public void EnableKeyword(string keyword)
         {
             if (!m_Keywords.Contains(keyword)) m_Keywords.Add(keyword);
         }
 
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
     }
 }

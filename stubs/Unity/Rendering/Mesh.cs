@@ -175,22 +175,6 @@ namespace UnityEngine
             m_Bounds = new Bounds((min + max) * 0.5f, max - min);
         }
 
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[m_Vertices.Length];
-            foreach (int[] s in m_SubMeshes)
-                for (int t = 0; t + 2 < s.Length; t += 3)
-                {
-                    Vector3 a = m_Vertices[s[t]], b = m_Vertices[s[t + 1]], c = m_Vertices[s[t + 2]];
-                    Vector3 f = Vector3.Cross(b - a, c - a);
-                    n[s[t]] += f;
-                    n[s[t + 1]] += f;
-                    n[s[t + 2]] += f;
-                }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            m_Normals = n;
-        }
-
         // Tangents are only sized (pointing along +X), not derived from the UVs.
         public void RecalculateTangents()
         {

@@ -84,20 +84,14 @@ namespace UnityEngine
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
 
         public bool isPlaying => m_State == PlayState.Playing || (m_State == PlayState.Auto && m_Settings.playOnAwake && gameObject != null && gameObject.activeInHierarchy);
-        public bool isPaused => m_State == PlayState.Paused;
-        public bool isStopped => !isPlaying && !isPaused;
-        public bool isEmitting => isPlaying;
-        public int particleCount => 0;
 
         public void Play() => Play(true);
         public void Play(bool withChildren) => ForEach(withChildren, ps => ps.m_State = PlayState.Playing);
-        public void Pause() => ForEach(true, ps => ps.m_State = PlayState.Paused);
         public void Stop() => Stop(true);
         public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => ForEach(withChildren, ps => ps.m_State = PlayState.Stopped);
         public void Clear() => Clear(true);
         public void Clear(bool withChildren) { }
-        public void Emit(int count) { }
 
         private void ForEach(bool withChildren, Action<ParticleSystem> action)
         {
@@ -146,17 +140,6 @@ namespace UnityEngine
             public bool enabled { get => s.emissionEnabled; set => s.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => s.rateOverTime; set => s.rateOverTime = value; }
 
-            public int burstCount
-            {
-                get => s.bursts.Length;
-                set
-                {
-                    var b = new Burst[Mathf.Max(0, value)];
-                    Array.Copy(s.bursts, b, Math.Min(b.Length, s.bursts.Length));
-                    s.bursts = b;
-                }
-            }
-
             public void SetBursts(Burst[] bursts) => SetBursts(bursts, bursts?.Length ?? 0);
 
             public void SetBursts(Burst[] bursts, int size)
@@ -165,8 +148,6 @@ namespace UnityEngine
                 if (bursts != null) Array.Copy(bursts, b, Math.Min(b.Length, bursts.Length));
                 s.bursts = b;
             }
-
-            public Burst GetBurst(int index) => s.bursts[index];
         }
 
         public struct ShapeModule
@@ -269,9 +250,6 @@ namespace UnityEngine
             public float constantMin { get => m_ConstantMin; set => m_ConstantMin = value; }
             public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
             public AnimationCurve curve { get => m_CurveMax; set => m_CurveMax = value; }
-            public AnimationCurve curveMin { get => m_CurveMin; set => m_CurveMin = value; }
-            public AnimationCurve curveMax { get => m_CurveMax; set => m_CurveMax = value; }
-            public float curveMultiplier { get => m_CurveMultiplier; set => m_CurveMultiplier = value; }
 
             public float Evaluate(float time) => Evaluate(time, 1f);
 
@@ -293,7 +271,6 @@ namespace UnityEngine
         public struct MinMaxGradient
         {
             [SerializeField] private ParticleSystemGradientMode m_Mode;
-            [SerializeField] private Gradient m_GradientMin;
             [SerializeField] private Gradient m_GradientMax;
             [SerializeField] private Color m_ColorMin;
             [SerializeField] private Color m_ColorMax;
@@ -319,11 +296,7 @@ namespace UnityEngine
 
             public ParticleSystemGradientMode mode { get => m_Mode; set => m_Mode = value; }
             public Color color { get => m_ColorMax; set => m_ColorMax = value; }
-            public Color colorMin { get => m_ColorMin; set => m_ColorMin = value; }
-            public Color colorMax { get => m_ColorMax; set => m_ColorMax = value; }
             public Gradient gradient { get => m_GradientMax; set => m_GradientMax = value; }
-            public Gradient gradientMin { get => m_GradientMin; set => m_GradientMin = value; }
-            public Gradient gradientMax { get => m_GradientMax; set => m_GradientMax = value; }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
@@ -334,9 +307,6 @@ namespace UnityEngine
         {
             [SerializeField] private float m_Time;
             [SerializeField] private MinMaxCurve m_Count;
-            [SerializeField] private int m_RepeatCount;
-            [SerializeField] private float m_RepeatInterval;
-            [SerializeField] private float m_InvProbability;
 
             public Burst(float time, short count) : this(time, new MinMaxCurve(count)) { }
             public Burst(float time, short minCount, short maxCount) : this(time, new MinMaxCurve(minCount, maxCount)) { }
@@ -351,9 +321,6 @@ namespace UnityEngine
             public MinMaxCurve count { get => m_Count; set => m_Count = value; }
             public short minCount { get => (short)m_Count.constantMin; set => m_Count.constantMin = value; }
             public short maxCount { get => (short)m_Count.constantMax; set => m_Count.constantMax = value; }
-            public int cycleCount { get => m_RepeatCount + 1; set => m_RepeatCount = value - 1; }
-            public float repeatInterval { get => m_RepeatInterval; set => m_RepeatInterval = value; }
-            public float probability { get => 1f - m_InvProbability; set => m_InvProbability = 1f - value; }
         }
     }
 
@@ -363,14 +330,10 @@ namespace UnityEngine
         [SerializeField] private ParticleSystemSortMode m_SortMode = ParticleSystemSortMode.None;
         [SerializeField] private float m_LengthScale = 2f;
         [SerializeField] private float m_VelocityScale;
-        [SerializeField] private float m_CameraVelocityScale;
-        [SerializeField] private float m_MaxParticleSize = 0.5f;
 
         public ParticleSystemRenderMode renderMode { get => m_RenderMode; set => m_RenderMode = value; }
         public ParticleSystemSortMode sortMode { get => m_SortMode; set => m_SortMode = value; }
         public float lengthScale { get => m_LengthScale; set => m_LengthScale = value; }
         public float velocityScale { get => m_VelocityScale; set => m_VelocityScale = value; }
-        public float cameraVelocityScale { get => m_CameraVelocityScale; set => m_CameraVelocityScale = value; }
-        public float maxParticleSize { get => m_MaxParticleSize; set => m_MaxParticleSize = value; }
     }
 }

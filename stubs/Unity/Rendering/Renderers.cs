@@ -97,12 +97,10 @@ namespace UnityEngine
         [SerializeField] private Transform m_RootBone;
         [SerializeField] private bool m_HasLocalBounds;
         [SerializeField] private Bounds m_LocalBounds;
-        [SerializeField] private bool m_UpdateWhenOffscreen;
 
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
         public Transform[] bones { get => (Transform[])m_Bones.Clone(); set => m_Bones = value == null ? new Transform[0] : (Transform[])value.Clone(); }
         public Transform rootBone { get => m_RootBone; set => m_RootBone = value; }
-        public bool updateWhenOffscreen { get => m_UpdateWhenOffscreen; set => m_UpdateWhenOffscreen = value; }
 
         public Bounds localBounds
         {
@@ -212,12 +210,10 @@ namespace UnityEngine
         [SerializeField] private Vector3[] m_Positions = { Vector3.zero, new Vector3(0f, 0f, 1f) };
         [SerializeField] private bool m_UseWorldSpace = true;
         [SerializeField] private bool m_Loop;
-        [SerializeField] private int m_NumCapVertices;
         [SerializeField] private LineStyle m_Style = new LineStyle();
 
         public bool useWorldSpace { get => m_UseWorldSpace; set => m_UseWorldSpace = value; }
         public bool loop { get => m_Loop; set => m_Loop = value; }
-        public int numCapVertices { get => m_NumCapVertices; set => m_NumCapVertices = Mathf.Max(0, value); }
 
         public int positionCount
         {
@@ -242,12 +238,6 @@ namespace UnityEngine
             return m_Positions[index];
         }
 
-        public void SetPositions(Vector3[] positions)
-        {
-            if (positions == null) throw new ArgumentNullException(nameof(positions));
-            Array.Copy(positions, m_Positions, Math.Min(positions.Length, m_Positions.Length));
-        }
-
         public float startWidth { get => m_Style.Width(0f); set => m_Style.SetWidths(value, endWidth); }
         public float endWidth { get => m_Style.Width(1f); set => m_Style.SetWidths(startWidth, value); }
         public float widthMultiplier { get => m_Style.widthMultiplier; set => m_Style.widthMultiplier = value; }
@@ -260,13 +250,9 @@ namespace UnityEngine
     public sealed class TrailRenderer : Renderer
     {
         [SerializeField] private float m_Time = 5f;
-        [SerializeField] private float m_MinVertexDistance = 0.1f;
-        [SerializeField] private bool m_Emitting = true;
         [SerializeField] private LineStyle m_Style = new LineStyle();
 
         public float time { get => m_Time; set => m_Time = value; }
-        public float minVertexDistance { get => m_MinVertexDistance; set => m_MinVertexDistance = value; }
-        public bool emitting { get => m_Emitting; set => m_Emitting = value; }
         public float startWidth { get => m_Style.Width(0f); set => m_Style.SetWidths(value, endWidth); }
         public float endWidth { get => m_Style.Width(1f); set => m_Style.SetWidths(startWidth, value); }
         public Color startColor { get => m_Style.colorGradient.Evaluate(0f); set => m_Style.SetColors(value, endColor); }
@@ -285,16 +271,12 @@ namespace UnityEngine
         [SerializeField] private Color m_Color = Color.white;
         [SerializeField] private float m_Intensity = 1f;
         [SerializeField] private float m_Range = 10f;
-        [SerializeField] private float m_SpotAngle = 30f;
-        [SerializeField] private float m_BounceIntensity = 1f;
         [SerializeField] private LightShadows m_Shadows = LightShadows.None;
 
         public LightType type { get => m_Type; set => m_Type = value; }
         public Color color { get => m_Color; set => m_Color = value; }
         public float intensity { get => m_Intensity; set => m_Intensity = Mathf.Max(0f, value); }
         public float range { get => m_Range; set => m_Range = value; }
-        public float spotAngle { get => m_SpotAngle; set => m_SpotAngle = value; }
-        public float bounceIntensity { get => m_BounceIntensity; set => m_BounceIntensity = value; }
         public LightShadows shadows { get => m_Shadows; set => m_Shadows = value; }
     }
 
@@ -303,18 +285,14 @@ namespace UnityEngine
         [SerializeField] private float m_Speed = 1f;
         private readonly Dictionary<string, bool> m_Bools = new Dictionary<string, bool>();
         private readonly Dictionary<string, float> m_Floats = new Dictionary<string, float>();
-        private readonly Dictionary<string, int> m_Ints = new Dictionary<string, int>();
 
         public float speed { get => m_Speed; set => m_Speed = value; }
         public bool GetBool(string name) => m_Bools.TryGetValue(name, out bool v) && v;
         public void SetBool(string name, bool value) => m_Bools[name] = value;
         public float GetFloat(string name) => m_Floats.TryGetValue(name, out float v) ? v : 0f;
         public void SetFloat(string name, float value) => m_Floats[name] = value;
-        public int GetInteger(string name) => m_Ints.TryGetValue(name, out int v) ? v : 0;
-        public void SetInteger(string name, int value) => m_Ints[name] = value;
         // Triggers are bool parameters that stay set until reset (no state machine consumes them).
         public void SetTrigger(string name) => m_Bools[name] = true;
-        public void ResetTrigger(string name) => m_Bools[name] = false;
     }
 
     public struct GradientColorKey

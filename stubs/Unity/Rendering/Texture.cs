@@ -13,13 +13,11 @@ namespace UnityEngine
     {
         [SerializeField] private FilterMode m_FilterMode = FilterMode.Bilinear;
         [SerializeField] private TextureWrapMode m_WrapMode = TextureWrapMode.Repeat;
-        [SerializeField] private int m_AnisoLevel = 1;
 
         public virtual int width => 0;
         public virtual int height => 0;
         public FilterMode filterMode { get => m_FilterMode; set => m_FilterMode = value; }
         public TextureWrapMode wrapMode { get => m_WrapMode; set => m_WrapMode = value; }
-        public int anisoLevel { get => m_AnisoLevel; set => m_AnisoLevel = value; }
     }
 
     public sealed class Texture2D : Texture
@@ -61,7 +59,6 @@ namespace UnityEngine
         public override int height => m_Height;
         public TextureFormat format => m_Format;
         public bool isReadable => m_Readable;
-        public int mipmapCount => m_MipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(m_Width, m_Height)), 2)) : 1;
 
         private void CheckReadable()
         {
@@ -93,22 +90,6 @@ namespace UnityEngine
             for (int i = 0; i < colors.Length; i++) m_Pixels[i] = Store(colors[i]);
         }
 
-        public Color32[] GetPixels32()
-        {
-            Color[] p = GetPixels();
-            var r = new Color32[p.Length];
-            for (int i = 0; i < p.Length; i++) r[i] = p[i];
-            return r;
-        }
-
-        public void SetPixels32(Color32[] colors)
-        {
-            if (colors == null) throw new ArgumentNullException(nameof(colors));
-            var c = new Color[colors.Length];
-            for (int i = 0; i < c.Length; i++) c[i] = colors[i];
-            SetPixels(c);
-        }
-
         public Color GetPixel(int x, int y)
         {
             CheckReadable();
@@ -129,27 +110,11 @@ namespace UnityEngine
             }
         }
 
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
-            m_Pixels[y * m_Width + x] = Store(color);
-        }
-
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             CheckReadable();
             if (makeNoLongerReadable) m_Readable = false;
         }
-
-        public bool Reinitialize(int width, int height)
-        {
-            if (!m_Readable) return false;
-            Allocate(width, height);
-            return true;
-        }
-
-        public bool Resize(int width, int height) => Reinitialize(width, height);
 
         // Replaces the image with decoded pixels (bottom row first); used by ImageConversion.
         internal void SetDecoded(int w, int h, Color[] pixels, TextureFormat fmt, bool readable)
@@ -173,7 +138,6 @@ namespace UnityEngine
 
         public Texture2D texture => m_Texture;
         public Rect rect => m_Rect;
-        public Rect textureRect => m_Rect;
         /// <summary>Pivot in pixels relative to the rect, as Unity reports it.</summary>
         public Vector2 pivot => m_Pivot;
         public float pixelsPerUnit => m_PixelsPerUnit;
