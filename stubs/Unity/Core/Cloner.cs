@@ -78,7 +78,7 @@ namespace UnityEngine
             var list = new List<FieldInfo>();
             for (Type t = type; t != null && t != typeof(Object) && t != typeof(object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && IsSerializableType(f.FieldType))
+                    if (!f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)) && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && IsSerializableType(f.FieldType))
                         list.Add(f);
             return s_fields[type] = list.ToArray();
         }
@@ -90,7 +90,7 @@ namespace UnityEngine
             if (typeof(Delegate).IsAssignableFrom(t)) return false;
             if (t.IsArray) return IsSerializableType(t.GetElementType());
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return IsSerializableType(t.GetGenericArguments()[0]);
-            return t.IsClass && !t.IsAbstract && t.IsSerializable;
+            return t.IsClass && !t.IsAbstract && t.IsDefined(typeof(SerializableAttribute), false);
         }
 
         private static void CopyFields(object src, object dst, Dictionary<Object, Object> map, int depth = 0)
@@ -120,7 +120,7 @@ namespace UnityEngine
                 foreach (object e in (IList)value) list.Add(CopyValue(e, et, map, depth + 1));
                 return list;
             }
-            if (!vt.IsSerializable) return null;
+            if (!vt.IsDefined(typeof(SerializableAttribute), false)) return null;
             object inst = vt.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
                 ? Activator.CreateInstance(vt, true)
                 : RuntimeHelpers.GetUninitializedObject(vt);

@@ -16,12 +16,6 @@ namespace UnityEngine
 
         public Bounds bounds => IsLive && TryShape(out Shape s) ? Geom.BoundsOf(s) : new Bounds(Vector3.zero, Vector3.zero);
 
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            return IsLive && TryShape(out Shape s) && Geom.Cast(this, s, ray.origin, ray.direction, 0f, maxDistance, out hitInfo) == 1;
-        }
-
         internal virtual bool TryShape(out Shape s)
         {
             s = default;

@@ -289,7 +289,6 @@ namespace UnityEngine
         public float speed { get => m_Speed; set => m_Speed = value; }
         public bool GetBool(string name) => m_Bools.TryGetValue(name, out bool v) && v;
         public void SetBool(string name, bool value) => m_Bools[name] = value;
-        public float GetFloat(string name) => m_Floats.TryGetValue(name, out float v) ? v : 0f;
         public void SetFloat(string name, float value) => m_Floats[name] = value;
         // Triggers are bool parameters that stay set until reset (no state machine consumes them).
         public void SetTrigger(string name) => m_Bools[name] = true;
