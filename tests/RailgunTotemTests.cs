@@ -42,8 +42,6 @@ public class RailgunTotemTests
     /// <summary>The beam's damage grows by 20 % of the ElementalMagic skill factor.</summary>
     private static float SkillMultiplier() => 1f + 0.2f * World.Player.GetSkillFactor(Skills.SkillType.ElementalMagic);
 
-    private static List<HitData> HitsOn(Character c) => World.Hits.Where(h => h.target == c).Select(h => h.hit).ToList();
-
     private static void Hold(float seconds)
     {
         ZInput.SetButton("Attack", true);
@@ -72,7 +70,7 @@ public class RailgunTotemTests
         Assert.True(crown.intensity > idle + 1f, $"crown {idle} -> {crown.intensity}");
         Release();
         Assert.Equal("Charge aborted! Hold until 100% charged", MessageHud.instance.m_messageCenterText);
-        Assert.Empty(HitsOn(deer));
+        Assert.Empty(World.HitsOn(deer));
         Assert.Equal(0f, World.Player.GetAttackDrawPercentage());
         Assert.Equal(idle, crown.intensity);
     }
@@ -93,8 +91,8 @@ public class RailgunTotemTests
 
             float dmg = 150f * SkillMultiplier();
             World.Attack(3f);
-            Assert.Equal(new[] { dmg * 0.5f }, HitsOn(ahead).Select(h => h.m_damage.m_lightning));
-            Assert.Empty(HitsOn(beside));
+            Assert.Equal(new[] { dmg * 0.5f }, World.HitsOn(ahead).Select(h => h.m_damage.m_lightning));
+            Assert.Empty(World.HitsOn(beside));
             Assert.Equal(1000f - dmg, tree.GetHealth(), 2);
             Assert.NotEqual(skillBefore, Skill(Skills.SkillType.ElementalMagic));
 
@@ -103,7 +101,7 @@ public class RailgunTotemTests
             MineRock rock = Scenery<MineRock>(new Vector3(0f, 0f, 20f), 500f, 5);
             World.SetEitr(100f);
             World.Attack(3f);
-            Assert.Empty(HitsOn(behind));
+            Assert.Empty(World.HitsOn(behind));
             Assert.Equal(500f, rock.GetHealth());
             ClearScenery();
 
@@ -111,11 +109,11 @@ public class RailgunTotemTests
             World.Equip("StaffMountain", 2);
             World.SetEitr(100f);
             World.Attack(3.2f);
-            Assert.Empty(HitsOn(behind));
+            Assert.Empty(World.HitsOn(behind));
             World.SetEitr(100f);
             dmg = 300f * SkillMultiplier();
             World.Attack(3.5f);
-            Assert.Equal(new[] { dmg }, HitsOn(behind).Select(h => h.m_damage.m_lightning));
+            Assert.Equal(new[] { dmg }, World.HitsOn(behind).Select(h => h.m_damage.m_lightning));
         }
         finally { ClearScenery(); }
     }
@@ -135,7 +133,7 @@ public class RailgunTotemTests
         Hold(2.3f);
         Assert.Equal(0f, World.Player.GetAttackDrawPercentage());
         Release();
-        Assert.Empty(HitsOn(deer));
+        Assert.Empty(World.HitsOn(deer));
 
         // The next charge starts from zero.
         World.SetEitr(100f);
@@ -143,7 +141,7 @@ public class RailgunTotemTests
         Assert.Equal(0.5f, World.Player.GetAttackDrawPercentage(), 3);
         Hold(1.5f);
         Release();
-        Assert.Single(HitsOn(deer));
+        Assert.Single(World.HitsOn(deer));
     }
 
     private static void ClearTotems()

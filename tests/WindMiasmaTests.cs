@@ -15,8 +15,6 @@ public class WindMiasmaTests
         return c;
     }
 
-    private static HitData[] HitsOn(Character c) => World.Hits.Where(h => h.target == c).Select(h => h.hit).ToArray();
-
     /// <summary>The cast of the equipped staff at quality 1 by a player with skill 0.</summary>
     private static void Cast(string staff)
     {
@@ -63,13 +61,13 @@ public class WindMiasmaTests
 
         foreach (Character c in new[] { near, far })
         {
-            HitData hit = Assert.Single(HitsOn(c));
+            HitData hit = Assert.Single(World.HitsOn(c));
             Assert.Equal(35f, hit.m_damage.m_slash);
             Assert.Equal(100f, hit.m_pushForce);
             Assert.Equal(965f, c.GetHealth());
         }
-        Assert.Empty(HitsOn(tamed));
-        Assert.Empty(HitsOn(beyond));
+        Assert.Empty(World.HitsOn(tamed));
+        Assert.Empty(World.HitsOn(beyond));
         Assert.True(World.Player.GetSkills().GetSkillLevel(Skills.SkillType.ElementalMagic) > 0f);
 
         foreach (string layer in new[] { "Default", "piece" })
@@ -83,7 +81,7 @@ public class WindMiasmaTests
                 World.Frames(0.5f);
                 Cast("StaffMeadows");
                 World.Frames(1f);
-                Assert.Empty(HitsOn(behind));
+                Assert.Empty(World.HitsOn(behind));
             }
             finally { Object.Destroy(wall); }
         }
@@ -131,20 +129,20 @@ public class WindMiasmaTests
             Assert.NotNull(cloud);
             Assert.Equal(0.15f, cloud.transform.position.y, 3);
             Assert.InRange(cloud.transform.position.z, 15.5f, 17f);
-            HitData first = Assert.Single(HitsOn(inside));
+            HitData first = Assert.Single(World.HitsOn(inside));
             Assert.Equal(3.85f, first.m_damage.m_spirit, 4);
             Assert.Equal(6.3f, first.m_damage.m_poison, 4);
 
             World.Frames(1.25f);
-            Assert.Equal(3, HitsOn(inside).Length);
+            Assert.Equal(3, World.HitsOn(inside).Length);
             World.Frames(6.5f);
             Assert.NotNull(Object.FindObjectOfType<SwampMiasmaCloudZone>());
             World.Frames(0.5f);
             Assert.True(Object.FindObjectOfType<SwampMiasmaCloudZone>() == null);
-            int ticks = HitsOn(inside).Length;
+            int ticks = World.HitsOn(inside).Length;
             World.Frames(1f);
-            Assert.Equal(ticks, HitsOn(inside).Length);
-            Assert.Empty(HitsOn(outside));
+            Assert.Equal(ticks, World.HitsOn(inside).Length);
+            Assert.Empty(World.HitsOn(outside));
         }
         finally { EndClouds(); }
     }
@@ -161,7 +159,7 @@ public class WindMiasmaTests
             Cast("StaffSwamp");
             SwampMiasmaCloudZone cloud = AwaitCloud();
             Assert.NotNull(cloud);
-            HitData first = Assert.Single(HitsOn(skeleton));
+            HitData first = Assert.Single(World.HitsOn(skeleton));
             Assert.Equal(6.3f, first.m_damage.m_poison, 4);
             Assert.Equal(own, skeleton.m_damageModifiers);
             Assert.InRange(Vector3.Distance(cloud.transform.position, World.Player.transform.position), 0f, 7.2f);
@@ -170,16 +168,16 @@ public class WindMiasmaTests
             World.Hits.Clear();
             Cast("StaffMeadows");
             World.Frames(0.5f);
-            Assert.Equal(35f, HitsOn(skeleton).Single(h => h.m_damage.m_slash > 0f).m_damage.m_slash);
+            Assert.Equal(35f, World.HitsOn(skeleton).Single(h => h.m_damage.m_slash > 0f).m_damage.m_slash);
 
             skeleton.transform.position = new Vector3(0f, 0f, 15f);
             World.Frames(1.2f);
             World.Hits.Clear();
             Cast("StaffMeadows");
             World.Frames(1f);
-            Assert.Equal(17.5f, Assert.Single(HitsOn(skeleton)).m_damage.m_slash);
+            Assert.Equal(17.5f, Assert.Single(World.HitsOn(skeleton)).m_damage.m_slash);
             Assert.Equal(own, skeleton.m_damageModifiers);
-            Assert.Empty(HitsOn(World.Player));
+            Assert.Empty(World.HitsOn(World.Player));
             Assert.Equal(World.Player.GetMaxHealth(), World.Player.GetHealth());
         }
         finally { EndClouds(); }

@@ -23,6 +23,7 @@ public sealed class World : ILogListener
     public static readonly List<string> UnityErrors = new List<string>();
     /// <summary>Every hit a character handled (after its resistances), with the character.</summary>
     public static readonly List<(Character target, HitData hit)> Hits = new List<(Character, HitData)>();
+    public static HitData[] HitsOn(Character c) => Hits.FindAll(h => h.target == c).ConvertAll(h => h.hit).ToArray();
     private static readonly List<GameObject> s_spawned = new List<GameObject>();
     public static Player Player { get; private set; }
 
