@@ -220,7 +220,7 @@ public static class VanillaGame
         s.m_description = s.m_name + "_description";
         s.m_itemType = type;
         s.m_maxStackSize = stack;
-        go.AddComponent<ZNetView>().m_persistent = true;
+        go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>();
         go.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
         Child(go, "model", Boxes(name + "_mesh", (Vector3.zero, new Vector3(0.2f, 0.2f, 0.2f))), s_itemMaterial);
@@ -327,7 +327,7 @@ public static class VanillaGame
     private static GameObject Station(string name, string token)
     {
         GameObject go = Prefab(name, LayerMask.NameToLayer("piece"));
-        go.AddComponent<ZNetView>().m_persistent = true;
+        go.AddComponent<ZNetView>();
         Piece piece = go.AddComponent<Piece>();
         piece.m_name = token;
         piece.m_category = Piece.PieceCategory.Crafting;
@@ -341,7 +341,7 @@ public static class VanillaGame
     private static GameObject FeastPiece(string name)
     {
         GameObject go = Prefab(name, LayerMask.NameToLayer("piece"));
-        go.AddComponent<ZNetView>().m_persistent = true;
+        go.AddComponent<ZNetView>();
         Piece piece = go.AddComponent<Piece>();
         piece.m_name = "$" + name;
         piece.m_category = Piece.PieceCategory.Feasts;
@@ -364,7 +364,7 @@ public static class VanillaGame
     private static void Chest(string name)
     {
         GameObject go = Prefab(name, LayerMask.NameToLayer("piece"));
-        go.AddComponent<ZNetView>().m_persistent = true;
+        go.AddComponent<ZNetView>();
         Container c = go.AddComponent<Container>();
         c.m_name = "$piece_chestwood";
         c.m_width = 5;
@@ -484,7 +484,7 @@ public static class VanillaGame
     private static void PlayerPrefab()
     {
         GameObject go = Prefab("Player", LayerMask.NameToLayer("character"));
-        go.AddComponent<ZNetView>().m_persistent = true;
+        go.AddComponent<ZNetView>();
         go.AddComponent<ZSyncTransform>();
         go.AddComponent<Rigidbody>().mass = 50f;
         CapsuleCollider cap = go.AddComponent<CapsuleCollider>();

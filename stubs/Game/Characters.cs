@@ -27,7 +27,6 @@ public class Character : MonoBehaviour, IDestructible
     protected BaseAI m_baseAI;
     protected ZSyncAnimation m_zanim;
     protected float m_eitr;
-    protected float m_stamina = 100f;
     private Vector3 m_moveDir;
     private Vector3 m_lookDir;
     private Vector3 m_pushForce;
@@ -179,13 +178,10 @@ public class Character : MonoBehaviour, IDestructible
         if (hp <= 0f) return;
         SetHealth(GetHealth() - hp);
     }
-
-    public void UseStamina(float stamina) => m_stamina = Mathf.Max(0f, m_stamina - stamina);
 }
 
 public class Humanoid : Character
 {
-    public ItemDrop.ItemData m_unarmedWeapon;
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     protected VisEquipment m_visEquipment;
     protected ItemDrop.ItemData m_rightItem;
@@ -214,7 +210,7 @@ public class Humanoid : Character
     }
 
     public Inventory GetInventory() => m_inventory;
-    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem ?? m_unarmedWeapon;
+    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem;
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
     public bool InAttack() => m_attackTimer > 0f;
 
@@ -406,7 +402,6 @@ public class Player : Humanoid
             m_attackDrawTime += dt;
             float eitr = weapon.GetDrawEitrDrain() * dt;
             if (eitr > 0f) UseEitr(eitr);
-            if (attack.m_drawStaminaDrain > 0f) UseStamina(attack.m_drawStaminaDrain * dt);
             return;
         }
         if (m_attackDrawTime > 0f) StartAttack(null, false);

@@ -166,7 +166,7 @@ public class Attack
 
     public Attack Clone() => (Attack)MemberwiseClone();
 
-    /// <summary>Pays the costs (stamina, eitr through UseEitr, health through UseHealth), then launches the
+    /// <summary>Pays the costs (eitr through UseEitr, health through UseHealth), then launches the
     /// attack's projectiles from the eye point along the look direction with the weapon's hit.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Start(Humanoid character, ItemDrop.ItemData weapon, float attackDrawPercentage)
@@ -176,7 +176,6 @@ public class Attack
             if (character == Player.m_localPlayer && Hud.instance != null) Hud.instance.EitrBarEmptyFlash();
             return false;
         }
-        if (m_attackStamina > 0f) character.UseStamina(m_attackStamina);
         if (m_attackEitr > 0f) character.UseEitr(m_attackEitr);
         float healthCost = m_attackHealth + character.GetHealth() * m_attackHealthPercentage / 100f;
         if (healthCost > 0f) character.UseHealth(healthCost);

@@ -65,7 +65,6 @@ public class ZDO
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, float value) => m_values[hash] = value;
-    public void Set(int hash, int value) => m_values[hash] = value;
     public void Set(int hash, bool value) => m_values[hash] = value ? 1 : 0;
     public void Set(int hash, Vector3 value) => m_values[hash] = value;
 
