@@ -24,6 +24,7 @@ namespace NewDualAxesMod
         private bool m_wasOriginallyTamed;
         private GameObject m_haloRoot;
         private LineRenderer m_haloRing;
+        private Material m_haloMat;
 
         public bool IsActiveDominion { get; private set; }
 
@@ -163,6 +164,7 @@ namespace NewDualAxesMod
             // The halo uses its own material copy, so the tint does not change the shared additive
             // material.
             Material haloMat = new Material(MagicStavesModule.GetAdditiveFxMaterial());
+            m_haloMat = haloMat;
             Color c = new Color(1.0f, 0.14f, 0.20f, 0.9f);
             haloMat.color = c;
             if (haloMat.HasProperty("_Color"))
@@ -296,6 +298,8 @@ namespace NewDualAxesMod
 
         private void CleanupHalo()
         {
+            // The ring's own material copy goes with the halo.
+            UnityEngine.Object.Destroy(m_haloMat);
             if (m_haloRoot != null)
             {
                 UnityEngine.Object.Destroy(m_haloRoot);

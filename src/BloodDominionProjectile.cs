@@ -23,6 +23,7 @@ namespace NewDualAxesMod
     {
         private ZNetView m_nview;
         private bool m_visualsBuilt;
+        private Material m_boltMat;
         private Character m_owner;
         private Vector3 m_vel;
         private HitData m_baseHit;
@@ -89,6 +90,7 @@ namespace NewDualAxesMod
             // untouched. The tint is set under both common property names, each only if the shader
             // has it.
             Material boltMat = new Material(MagicStavesModule.GetAdditiveFxMaterial());
+            m_boltMat = boltMat;
             Color red = new Color(1f, 0.12f, 0.18f, 0.92f);
             boltMat.color = red;
             if (boltMat.HasProperty("_Color")) boltMat.SetColor("_Color", red);
@@ -124,6 +126,12 @@ namespace NewDualAxesMod
             bloodLight.shadows = LightShadows.None;
         }
 
+        private void OnDestroy()
+        {
+            // The bolt's own material copy goes with it.
+            UnityEngine.Object.Destroy(m_boltMat);
+        }
+
         private void Update()
         {
             // Only the owning instance (or one without a valid ZNetView) moves the bolt and
@@ -147,7 +155,8 @@ namespace NewDualAxesMod
             if (distance > 0.0001f)
             {
                 // Radius 0.28 with triggers included. The results are not ordered, so the loop
-                // below keeps the nearest.
+                // below keeps the nearest. A collider the sphere already overlaps at the start
+                // reports distance 0 and a zero point, so the bolt's position stands in for it.
                 RaycastHit[] hits = Physics.SphereCastAll(fromPos, 0.28f, delta.normalized, distance, m_hitMask, QueryTriggerInteraction.Collide);
                 float closest = float.MaxValue;
                 Character hitChar = null;
@@ -172,7 +181,7 @@ namespace NewDualAxesMod
                         {
                             closest = hits[i].distance;
                             hitChar = candidateChar;
-                            impactPos = hits[i].point;
+                            impactPos = hits[i].distance > 0f ? hits[i].point : fromPos;
                             isStaticHit = false;
                         }
                     }
@@ -182,7 +191,7 @@ namespace NewDualAxesMod
                         {
                             closest = hits[i].distance;
                             hitChar = null;
-                            impactPos = hits[i].point;
+                            impactPos = hits[i].distance > 0f ? hits[i].point : fromPos;
                             isStaticHit = true;
                         }
                     }

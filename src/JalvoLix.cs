@@ -110,8 +110,10 @@ namespace NewDualAxesMod
                     beamHit.m_damage.m_lightning = harvestDmg;
                 else if (!IsBlockedModifier(dest.m_damages.m_pickaxe))
                     beamHit.m_damage.m_pickaxe = harvestDmg;
-                else
+                else if (!IsBlockedModifier(dest.m_damages.m_slash))
                     beamHit.m_damage.m_slash = harvestDmg;
+                else
+                    beamHit.m_damage.m_blunt = harvestDmg;
             }
             else
             {
@@ -298,6 +300,7 @@ namespace NewDualAxesMod
         private LineRenderer m_outerGlow;
         private LineRenderer m_coreBeam;
         private LineRenderer m_jaggedArc;
+        private Material m_glowMat;
 
         private float m_life = 0f;
         private Vector3 m_start;
@@ -353,6 +356,7 @@ namespace NewDualAxesMod
 
             // Glowing additive materials
             Material matGlow = new Material(MagicStavesModule.GetAdditiveFxMaterial());
+            m_glowMat = matGlow;
             Color c = new Color(0.65f, 0.92f, 1.0f, 1.0f);
             matGlow.color = c;
             if (matGlow.HasProperty("_Color")) matGlow.SetColor("_Color", c);
@@ -474,6 +478,12 @@ namespace NewDualAxesMod
                 m_jaggedArc.endWidth = 0.12f * p;
                 RebuildJaggedPoints(p);
             }
+        }
+
+        private void OnDestroy()
+        {
+            // The beam's own material copy goes with it.
+            UnityEngine.Object.Destroy(m_glowMat);
         }
     }
 

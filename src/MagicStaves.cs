@@ -414,6 +414,7 @@ namespace NewDualAxesMod
         private Animator m_ownerAnimator;
         private float m_remoteVisualCharge;
         private LineRenderer m_arcRenderer;
+        private Material m_arcMat;
 
         private void Start()
         {
@@ -428,6 +429,7 @@ namespace NewDualAxesMod
                 // other users of that material. Both color properties are set because the shader
                 // may read either one.
                 Material arcMat = new Material(MagicStavesModule.GetAdditiveFxMaterial());
+                m_arcMat = arcMat;
                 Color arcColor = new Color(0.55f, 0.9f, 1f, 0.95f);
                 arcMat.color = arcColor;
                 if (arcMat.HasProperty("_Color")) arcMat.SetColor("_Color", arcColor);
@@ -532,6 +534,12 @@ namespace NewDualAxesMod
                     m_arcRenderer.enabled = false;
                 }
             }
+        }
+
+        private void OnDestroy()
+        {
+            // The arc's own material copy goes with the visual.
+            UnityEngine.Object.Destroy(m_arcMat);
         }
     }
 }

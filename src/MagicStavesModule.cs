@@ -377,7 +377,7 @@ namespace NewDualAxesMod
                     projectilePrefab: s_bloodDominionProjPrefab,
                     projectileVel: 28f,                // projectile speed
                     slashDmg: 0f,
-                    slashPerLvl: 0f, lightningDmg: 0f, lightningPerLvl: 0f, spiritDmg: PlainsTotemZoneRadius, spiritPerLvl: 0f, poisonDmg: 0f, poisonPerLvl: 0f,
+                    slashPerLvl: 0f, lightningDmg: 0f, lightningPerLvl: 0f, spiritDmg: 12f, spiritPerLvl: 0f, poisonDmg: 0f, poisonPerLvl: 0f,
                     isBowDrawRailgun: false,
                     maxQuality: 4,
                     attackForce: 25f,

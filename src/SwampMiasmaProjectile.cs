@@ -26,6 +26,7 @@ namespace NewDualAxesMod
         /// light from being added.
         /// </summary>
         private bool m_visualsBuilt;
+        private Material m_miasmaMat;
 
         private Character m_owner;
         private Vector3 m_vel;
@@ -86,6 +87,7 @@ namespace NewDualAxesMod
 
             // Copy the material so tinting it leaves the shared additive material unchanged.
             Material miasmaMat = new Material(MagicStavesModule.GetAdditiveFxMaterial());
+            m_miasmaMat = miasmaMat;
             Color miasmaCol = new Color(0.25f, 1f, 0.62f, 0.9f);
             miasmaMat.color = miasmaCol;
             // Shaders name their tint differently, so set whichever property exists.
@@ -147,6 +149,12 @@ namespace NewDualAxesMod
                 radius);
         }
 
+        private void OnDestroy()
+        {
+            // The orb's own material copy goes with it.
+            UnityEngine.Object.Destroy(m_miasmaMat);
+        }
+
         private void Update()
         {
             // Only the owner simulates. With no valid view the projectile still runs locally.
@@ -192,6 +200,16 @@ namespace NewDualAxesMod
                 // Trigger colliders only end the flight when they belong to a Character. Other
                 // triggers are flown through.
                 if (hit.collider != null && (!hit.collider.isTrigger || hitCharacter != null))
+                {
+                    SpawnCloud(hit.point);
+                    MagicStavesModule.DestroyNetworkedOrLocal(gameObject);
+                    return;
+                }
+
+                // A solid behind a trigger that is flown through still ends the flight, unless it
+                // is the owner.
+                if (Physics.SphereCast(from, 0.22f, delta.normalized, out hit, distance, m_hitMask, QueryTriggerInteraction.Ignore) &&
+                    (m_owner == null || hit.collider.GetComponentInParent<Character>() != m_owner))
                 {
                     SpawnCloud(hit.point);
                     MagicStavesModule.DestroyNetworkedOrLocal(gameObject);

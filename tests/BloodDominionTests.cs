@@ -138,6 +138,24 @@ public class BloodDominionTests
         Assert.False(far.IsTamed());
         Assert.False(HasHalo(tame));
         Assert.Empty(World.Hits);
+
+        // Cast against a wall the bolt already touches: the cloud forms where the caster stands.
+        World.Reset();
+        Arm(1, 100f);
+        World.Player.transform.position = new Vector3(20f, 0f, 0f);
+        var wall = new GameObject("Wall") { layer = LayerMask.NameToLayer("Default") };
+        wall.transform.position = new Vector3(20f, 1.5f, 0.3f);
+        wall.AddComponent<BoxCollider>().size = new Vector3(4f, 3f, 0.3f);
+        var atOrigin = World.Spawn<Character>("Deer", Vector3.zero);
+        var beside = World.Spawn<Character>("Deer", new Vector3(20.8f, 0f, -0.6f));
+        World.Frames(0.1f);
+
+        World.Attack();
+        World.Frames(2f);
+        Object.Destroy(wall);
+
+        Assert.True(beside.IsTamed());
+        Assert.False(atOrigin.IsTamed());
     }
 
     [Fact]
