@@ -317,19 +317,19 @@ namespace NewDualAxesMod
             int[] bakedTris,
             BoneWeight[] weights,
             out Quaternion rotInBone,
-            out Vector3 gripInBoneNormalized,
+            out Vector3 gripInBoneMeters,
             out float pommelRatio,
             string sideLabel)
         {
             rotInBone = Quaternion.identity;
-            gripInBoneNormalized = Vector3.zero;
+            gripInBoneMeters = Vector3.zero;
             pommelRatio = 0.33f;
 
             if (boneIdx < 0 || boneIdx >= bones.Length || bones[boneIdx] == null) return false;
             Transform handBone = bones[boneIdx];
             Transform otherHand = (otherBoneIdx >= 0 && otherBoneIdx < bones.Length) ? bones[otherBoneIdx] : null;
 
-            bool separateByX = sideLabel == "Right"; 
+            bool pickLargest = sideLabel == "Right"; 
 
             // Cluster Isolation via dedicated live BakeMesh dump
             Mesh bakedMesh = new Mesh();
@@ -358,22 +358,21 @@ namespace NewDualAxesMod
             Vector3 handPos = handBone.position;
 
             // SKELETAL SKINNING ISOLATION
-            bool skelFilterApplied = false;
             if (weights != null && weights.Length == useVerts.Length)
             {
                 for (int j = 0; j < useVerts.Length; j++)
                 {
                     BoneWeight w = weights[j];
-                    float h = 0f;
-                    if (w.boneIndex0 == boneIdx) h += w.weight0;
-                    if (w.boneIndex1 == boneIdx) h += w.weight1;
-                    if (w.boneIndex2 == boneIdx) h += w.weight2;
-                    if (w.boneIndex3 == boneIdx) h += w.weight3;
+                    float handWeight = 0f;
+                    if (w.boneIndex0 == boneIdx) handWeight += w.weight0;
+                    if (w.boneIndex1 == boneIdx) handWeight += w.weight1;
+                    if (w.boneIndex2 == boneIdx) handWeight += w.weight2;
+                    if (w.boneIndex3 == boneIdx) handWeight += w.weight3;
 
                     // A vertex belongs to this hand when the weights on this bone add up to at
                     // least 0.45. A vertex split 0.5/0.5 between both hands therefore counts for
                     // both.
-                    if (h >= 0.45f)
+                    if (handWeight >= 0.45f)
                     {
                         Vector3 wPos = bakeMatrix.MultiplyPoint3x4(useVerts[j]);
                         clusterPoints.Add(invRot * (wPos - handPos));
@@ -403,7 +402,7 @@ namespace NewDualAxesMod
                 else if (bakedTris != null && bakedTris.Length >= 12)
                 {
                     // Connected component sweep
-                    bool[] mask = SplitConnectedComponentMask(useVerts, bakedTris, separateByX);
+                    bool[] mask = SplitConnectedComponentMask(useVerts, bakedTris, pickLargest);
                     for (int j = 0; j < useVerts.Length; j++)
                     {
                         if (mask == null || mask[j])
@@ -428,7 +427,7 @@ namespace NewDualAxesMod
             // therefore expected to run along Y, which is why their length is read from
             // bounds.size.y.
             rotInBone = Quaternion.LookRotation(bladeDir, shaftDir);
-            gripInBoneNormalized = gripPointMeters; 
+            gripInBoneMeters = gripPointMeters; 
 
             Logger?.LogInfo($"[NewDualAxes] Extracted EXACT vanilla {sideLabel} hand pose from '{handBone.name}' ({hVerts.Length} pts): donorLen={donorLenMeters:F3}m, shaftDir={shaftDir.ToString("F3")}, bladeDir={bladeDir.ToString("F3")}, gripMeters={gripPointMeters.ToString("F3")}, pommelRatio={pommelRatio:F2}");
             return true;
@@ -460,7 +459,6 @@ namespace NewDualAxesMod
             }
 
             // Power iteration on the covariance, seeded with the longest bounding-box axis
-            Vector3 v = new Vector3(1, 1, 1);
             Vector3 minC = pts[0], maxC = pts[0];
             for (int i = 1; i < pts.Length; i++)
             {
@@ -469,7 +467,7 @@ namespace NewDualAxesMod
             }
             Vector3 ext = maxC - minC;
             int longest = GetLongestAxis(ext);
-            v = Vector3.zero;
+            Vector3 v = Vector3.zero;
             v[longest] = 1f;
 
             // Power iteration converges on the dominant eigenvector of the covariance, which is
@@ -543,23 +541,19 @@ namespace NewDualAxesMod
             // Blade cross-section covariance (from 58% of the length to the head)
             float bladePlaneStart = minProj + 0.58f * donorLenMeters;
             float cxxB = 0, cxyB = 0, cxzB = 0, cyyB = 0, cyzB = 0, czzB = 0;
-            Vector3 bDeltaSum = Vector3.zero;
-            int countB = 0;
             for (int i = 0; i < pts.Length; i++)
             {
                 float proj = Vector3.Dot(pts[i], shaftDir);
                 if (proj >= bladePlaneStart)
                 {
                     Vector3 compPt = pts[i] - shaftDir * proj;
-                    Vector3 bDust = compPt - axisCenter;
-                    cxxB += bDust.x * bDust.x;
-                    cxyB += bDust.x * bDust.y;
-                    cxzB += bDust.x * bDust.z;
-                    cyyB += bDust.y * bDust.y;
-                    cyzB += bDust.y * bDust.z;
-                    czzB += bDust.z * bDust.z;
-                    bDeltaSum += bDust;
-                    countB++;
+                    Vector3 radial = compPt - axisCenter;
+                    cxxB += radial.x * radial.x;
+                    cxyB += radial.x * radial.y;
+                    cxzB += radial.x * radial.z;
+                    cyyB += radial.y * radial.y;
+                    cyzB += radial.y * radial.z;
+                    czzB += radial.z * radial.z;
                 }
             }
 
@@ -686,9 +680,9 @@ namespace NewDualAxesMod
             for (int i = 0; i < vCount; i++)
             {
                 Vector3 p = verts[i];
-                long lx = (long)Mathf.RoundToInt(p.x * 2000f);
-                long ly = (long)Mathf.RoundToInt(p.y * 2000f);
-                long lz = (long)Mathf.RoundToInt(p.z * 2000f);
+                long lx = Mathf.RoundToInt(p.x * 2000f);
+                long ly = Mathf.RoundToInt(p.y * 2000f);
+                long lz = Mathf.RoundToInt(p.z * 2000f);
                 long posHash = lx * 73856093L ^ ly * 19349663L ^ lz * 83492791L;
 
                 if (posMap.TryGetValue(posHash, out int existing)) UnionSet(parent, i, existing);
@@ -872,8 +866,7 @@ namespace NewDualAxesMod
         internal static void ParseAndAddRequirements(ItemConfig cfg, string recipeStr)
         {
             if (string.IsNullOrEmpty(recipeStr)) return;
-            string clean = recipeStr;
-            foreach (var part in clean.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (var part in recipeStr.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var sub = part.Trim().Split(':');
                 if (sub.Length >= 2)
@@ -1026,22 +1019,20 @@ namespace NewDualAxesMod
 
             if (origMesh != null)
             {
-                Bounds ob = origMesh.bounds;
-                Vector3 od = ob.size;
-                if (od.sqrMagnitude > 1e-8f)
+                Bounds origBounds = origMesh.bounds;
+                Vector3 osize = origBounds.size;
+                if (osize.sqrMagnitude > 1e-8f)
                 {
-                    Bounds origBounds = origMesh.bounds;
-                    Vector3 osize = origBounds.size;
                     int longestAxis = GetLongestAxis(osize);
                     int secondLongest = GetSecondLongestAxis(osize, longestAxis);
 
-                    float dir1 = origBounds.center[longestAxis] >= 0 ? 1f : -1f;
-                    float dir2 = origBounds.center[secondLongest] >= 0 ? 1f : -1f;
+                    float longestSign = origBounds.center[longestAxis] >= 0 ? 1f : -1f;
+                    float secondSign = origBounds.center[secondLongest] >= 0 ? 1f : -1f;
 
                     Vector3 forwardAxis = Vector3.zero;
-                    forwardAxis[longestAxis] = dir1;
+                    forwardAxis[longestAxis] = longestSign;
                     Vector3 upAxis = Vector3.zero;
-                    upAxis[secondLongest] = dir2;
+                    upAxis[secondLongest] = secondSign;
 
                     rot = Quaternion.LookRotation(upAxis, forwardAxis);
 
@@ -1204,12 +1195,10 @@ namespace NewDualAxesMod
             else
             {
                 // Fallback grip derived from the hand bone's finger children
-                ComputeSkeletonHandGripFallback(boneTransform, boneWorldScale, isRightHand, out Quaternion fallbackRot, out Vector3 fallbackGrip);
-                rot = fallbackRot;
-                gripPosMeters = fallbackGrip;
+                ComputeSkeletonHandGripFallback(boneTransform, boneWorldScale, isRightHand, out rot, out gripPosMeters);
             }
 
-            Vector3 posXZ = GripPositionOffset != null ? GripPositionOffset.Value : Vector3.zero;
+            Vector3 posOffset = GripPositionOffset != null ? GripPositionOffset.Value : Vector3.zero;
             Vector3 rotOffsetEuler = GripRotationOffset != null ? GripRotationOffset.Value : Vector3.zero;
 
             // The left hand mirrors the configured rotation offset by negating its Y and Z Euler
@@ -1222,9 +1211,9 @@ namespace NewDualAxesMod
             // The position offset is applied in the axe's own frame (X side, Y along the handle, Z
             // toward the blade), and X is negated for the left hand so both hands shift
             // symmetrically.
-            if (posXZ.sqrMagnitude > 1e-8f)
+            if (posOffset.sqrMagnitude > 1e-8f)
             {
-                Vector3 adjusted = isRightHand ? posXZ : new Vector3(-posXZ.x, posXZ.y, posXZ.z);
+                Vector3 adjusted = isRightHand ? posOffset : new Vector3(-posOffset.x, posOffset.y, posOffset.z);
                 gripPosMeters += rot * adjusted;
             }
 
@@ -1263,25 +1252,24 @@ namespace NewDualAxesMod
                     // With both index and pinky present, the across-knuckle axis runs from pinky
                     // to index. With only one of them, a fixed forward axis is used for the right
                     // hand and a backward one for the left.
-                    Vector3 rawWorldDir = Vector3.forward;
+                    Vector3 acrossKnucklesDir;
                     if (indexC != null && pinkyC != null)
                     {
-                        rawWorldDir = invH * (indexC.position - pinkyC.position);
+                        acrossKnucklesDir = invH * (indexC.position - pinkyC.position);
                     }
                     else
                     {
-                        rawWorldDir = isRightHand ? Vector3.forward : Vector3.back;
+                        acrossKnucklesDir = isRightHand ? Vector3.forward : Vector3.back;
                     }
 
                     Vector3 fwd = fwdT.normalized;
-                    Vector3 projUp = rawWorldDir - fwd * Vector3.Dot(rawWorldDir, fwd);
+                    Vector3 projUp = acrossKnucklesDir - fwd * Vector3.Dot(acrossKnucklesDir, fwd);
                     Vector3 up = projUp.normalized;
-                    Vector3 sideN = fwd;
-                    
+
                     // The blade faces along the fingers and the shaft runs across the knuckles.
                     // The cross product order flips for the left hand, so the palm side is
                     // mirrored.
-                    rotInBone = Quaternion.LookRotation(sideN, up);
+                    rotInBone = Quaternion.LookRotation(fwd, up);
 
                     Vector3 rightRaw;
                     if (!isRightHand)
@@ -1289,10 +1277,8 @@ namespace NewDualAxesMod
                     else
                         rightRaw = Vector3.Cross(fwd, up).normalized; // Right Hand palm axis
 
-                    Vector3 rightN = rightRaw;
-                    
                     // 85% of the way to the middle finger, plus 2.5cm toward the palm side
-                    gripInBoneMeters = (fwdT * 0.85f) + (rightN * 0.025f);
+                    gripInBoneMeters = (fwdT * 0.85f) + (rightRaw * 0.025f);
                     return;
                 }
             }
@@ -1436,33 +1422,33 @@ namespace NewDualAxesMod
                     if (w.boneIndex3 >= 0 && w.boneIndex3 < boneCount) influence[w.boneIndex3] += w.weight3;
                 }
 
-                int b1 = -1, b2 = -1;
-                float i1 = 1f, i2 = 1f; 
+                int topBone = -1, secondBone = -1;
+                float topInfluence = 1f, secondInfluence = 1f; 
                 for (int i = 0; i < boneCount; i++)
                 {
-                    if (influence[i] > i1) { b2 = b1; i2 = i1; b1 = i; i1 = influence[i]; }
-                    else if (influence[i] > i2) { b2 = i; i2 = influence[i]; }
+                    if (influence[i] > topInfluence) { secondBone = topBone; secondInfluence = topInfluence; topBone = i; topInfluence = influence[i]; }
+                    else if (influence[i] > secondInfluence) { secondBone = i; secondInfluence = influence[i]; }
                 }
 
-                if (b1 >= 0 && b2 >= 0)
+                if (topBone >= 0 && secondBone >= 0)
                 {
-                    string n1 = bones[b1] != null ? bones[b1].name.ToLowerInvariant() : "";
-                    string n2 = bones[b2] != null ? bones[b2].name.ToLowerInvariant() : "";
-                    bool n1Left = n1.Contains("left") || n1.Contains("l_hand") || n1.Contains("hand_l") || n1.EndsWith(".l") || n1.EndsWith("_l");
-                    bool n2Right = n2.Contains("right") || n2.Contains("r_hand") || n2.Contains("hand_r") || n2.EndsWith(".r") || n2.EndsWith("_r");
+                    string topName = bones[topBone] != null ? bones[topBone].name.ToLowerInvariant() : "";
+                    string secondName = bones[secondBone] != null ? bones[secondBone].name.ToLowerInvariant() : "";
+                    bool topLooksLeft = topName.Contains("left") || topName.Contains("l_hand") || topName.Contains("hand_l") || topName.EndsWith(".l") || topName.EndsWith("_l");
+                    bool secondLooksRight = secondName.Contains("right") || secondName.Contains("r_hand") || secondName.Contains("hand_r") || secondName.EndsWith(".r") || secondName.EndsWith("_r");
 
                     // The heavier bone is assumed to be the right hand unless the names say
                     // otherwise: a left-looking first name or a right-looking second name swaps
                     // them.
-                    if (n1Left || n2Right)
+                    if (topLooksLeft || secondLooksRight)
                     {
-                        leftIdx = b1;
-                        rightIdx = b2;
+                        leftIdx = topBone;
+                        rightIdx = secondBone;
                     }
                     else
                     {
-                        rightIdx = b1;
-                        leftIdx = b2;
+                        rightIdx = topBone;
+                        leftIdx = secondBone;
                     }
                     return;
                 }
@@ -1651,10 +1637,10 @@ namespace NewDualAxesMod
         /// </summary>
         internal static Shader FindValheimStandardShader()
         {
-            string[] donorShaders = new string[] { "AxeIron", "AxeBlackMetal", "SwordIron", "MaceIron" };
-            for (int d = 0; d < donorShaders.Length; d++)
+            string[] donorPrefabNames = new string[] { "AxeIron", "AxeBlackMetal", "SwordIron", "MaceIron" };
+            for (int d = 0; d < donorPrefabNames.Length; d++)
             {
-                GameObject donor = PrefabManager.Instance.GetPrefab(donorShaders[d]);
+                GameObject donor = PrefabManager.Instance.GetPrefab(donorPrefabNames[d]);
                 if (donor != null)
                 {
                     var mr = donor.GetComponentInChildren<MeshRenderer>(true);
@@ -1762,13 +1748,13 @@ namespace NewDualAxesMod
 
             for (int i = 0; i < rp.Length; i++)
             {
-                float glossScalar = Mathf.Clamp01(rp[i].r);
-                float smooth = Mathf.Clamp01(1.0f - glossScalar);
+                float roughness = Mathf.Clamp01(rp[i].r);
+                float smooth = Mathf.Clamp01(1.0f - roughness);
                 
                 // Metalness falls off with the roughness red channel: 1 at 0.37 or below, 0 at
                 // 0.62 or above. For example, 0.5 gives 0.48, times a peak of 0.55 gives 0.264.
                 // Gold-tinted albedo pixels then keep only 15%.
-                float metalMask = Mathf.Clamp01((0.62f - glossScalar) / 0.25f);
+                float metalMask = Mathf.Clamp01((0.62f - roughness) / 0.25f);
                 float pM = metalPeak * metalMask;
 
                 if (ap != null)
@@ -1856,15 +1842,15 @@ namespace NewDualAxesMod
                 using (var br = new BinaryReader(ms))
                 {
                     uint vertexCount = br.ReadUInt32();
-                    uint triangleCount = br.ReadUInt32();
+                    uint indexCount = br.ReadUInt32();
                     Vector3[] verts = new Vector3[vertexCount];
                     Vector3[] normals = new Vector3[vertexCount];
                     Vector2[] uvs = new Vector2[vertexCount];
-                    int[] tris = new int[triangleCount];
+                    int[] tris = new int[indexCount];
                     for (int i = 0; i < vertexCount; i++) verts[i] = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
                     for (int i = 0; i < vertexCount; i++) normals[i] = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
                     for (int i = 0; i < vertexCount; i++) uvs[i] = new Vector2(br.ReadSingle(), br.ReadSingle());
-                    for (int i = 0; i < triangleCount; i++) tris[i] = (int)br.ReadUInt32();
+                    for (int i = 0; i < indexCount; i++) tris[i] = (int)br.ReadUInt32();
 
                     var mesh = new Mesh { name = meshName };
                     if (vertexCount > 65000u) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
