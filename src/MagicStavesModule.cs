@@ -738,7 +738,7 @@ namespace NewDualAxesMod
             s_softSmokeParticleMat.EnableKeyword("_ALPHABLEND_ON");
             s_softSmokeParticleMat.color = Color.white;
             if (s_softSmokeParticleMat.HasProperty("_Color")) s_softSmokeParticleMat.SetColor("_Color", Color.white);
-            if (s_softSmokeParticleMat.HasProperty("_TintColor")) s_softSmokeParticleMat.SetColor("_TintColor", new Color(1f, 1f, 1f, 1f));
+            if (s_softSmokeParticleMat.HasProperty("_TintColor")) s_softSmokeParticleMat.SetColor("_TintColor", Color.white);
             s_softSmokeParticleMat.renderQueue = 3000;
             return s_softSmokeParticleMat;
         }
@@ -1124,10 +1124,10 @@ namespace NewDualAxesMod
                     }
                 }
             }
-            GameObject lightningStaff = PrefabManager.Instance.GetPrefab("AtgeirHimminAfl");
-            if (lightningStaff != null)
+            GameObject lightningAtgeir = PrefabManager.Instance.GetPrefab("AtgeirHimminAfl");
+            if (lightningAtgeir != null)
             {
-                ItemDrop id = lightningStaff.GetComponent<ItemDrop>();
+                ItemDrop id = lightningAtgeir.GetComponent<ItemDrop>();
                 if (id != null && id.m_itemData != null && id.m_itemData.m_shared != null)
                 {
                     s_vanillaLightningHitEffects = id.m_itemData.m_shared.m_hitEffect;
@@ -1301,13 +1301,13 @@ namespace NewDualAxesMod
         private static void RegisterRelicPart(string prefabName, string nameToken, string descToken,
             Mesh mesh, Material mat, Sprite icon, float targetSizeMeters, float weight)
         {
-            string baked = "Amber";
-            if (PrefabManager.Instance.GetPrefab(baked) == null)
+            string donorName = "Amber";
+            if (PrefabManager.Instance.GetPrefab(donorName) == null)
             {
-                baked = "Flint";
+                donorName = "Flint";
             }
 
-            GameObject go = PrefabManager.Instance.CreateClonedPrefab(prefabName, baked);
+            GameObject go = PrefabManager.Instance.CreateClonedPrefab(prefabName, donorName);
             if (go == null)
             {
                 return;
@@ -1596,7 +1596,6 @@ namespace NewDualAxesMod
             {
                 skinGroup.name = "attach_skin_unused";
                 skinGroup.gameObject.SetActive(false);
-                skinGroup = null;
             }
 
             ParticleSystem[] particles = prefab.GetComponentsInChildren<ParticleSystem>(true);
@@ -1642,90 +1641,83 @@ namespace NewDualAxesMod
             MeshFilter[] filters = prefab.GetComponentsInChildren<MeshFilter>(true);
             MeshFilter bestWandWood = null;
             int bestWandWoodVerts = -1;
-            int i_filters_loop1;
-            MeshFilter mf_loop1;
-            MeshRenderer mr_loop1;
-            int verts_loop1;
-            string n_lower_loop1;
 
-            for (i_filters_loop1 = 0; i_filters_loop1 < filters.Length; i_filters_loop1++)
+            for (int i = 0; i < filters.Length; i++)
             {
-                mf_loop1 = filters[i_filters_loop1];
-                if (mf_loop1 == null)
+                MeshFilter mf = filters[i];
+                if (mf == null)
                 {
                     continue;
                 }
                 // Meshes under the hand and back groups are handled separately by
                 // ReplaceStaffAttachGroup.
-                if (attachRoot != null && mf_loop1.transform.IsChildOf(attachRoot))
+                if (attachRoot != null && mf.transform.IsChildOf(attachRoot))
                 {
                     continue;
                 }
-                if (backAttachRoot != null && mf_loop1.transform.IsChildOf(backAttachRoot))
-                {
-                    continue;
-                }
-
-                mr_loop1 = mf_loop1.GetComponent<MeshRenderer>();
-                if (mr_loop1 == null)
+                if (backAttachRoot != null && mf.transform.IsChildOf(backAttachRoot))
                 {
                     continue;
                 }
 
-                verts_loop1 = mf_loop1.sharedMesh != null ? mf_loop1.sharedMesh.vertexCount : 0;
-                n_lower_loop1 = mf_loop1.name.ToLowerInvariant();
+                MeshRenderer mr = mf.GetComponent<MeshRenderer>();
+                if (mr == null)
+                {
+                    continue;
+                }
+
+                int vertCount = mf.sharedMesh != null ? mf.sharedMesh.vertexCount : 0;
+                string lowerName = mf.name.ToLowerInvariant();
 
                 // Names containing glow, plane or fx count as effect quads: they are hidden and
                 // never chosen.
-                if (n_lower_loop1.Contains("glow") || n_lower_loop1.Contains("plane") || n_lower_loop1.Contains("fx"))
+                if (lowerName.Contains("glow") || lowerName.Contains("plane") || lowerName.Contains("fx"))
                 {
-                    mr_loop1.enabled = false;
+                    mr.enabled = false;
                     continue;
                 }
 
                 // The world mesh chosen is the one with the most vertices. A filter without a
                 // shared mesh counts as 0, so it wins only when nothing else qualifies.
-                if (verts_loop1 > bestWandWoodVerts)
+                if (vertCount > bestWandWoodVerts)
                 {
-                    bestWandWoodVerts = verts_loop1;
-                    bestWandWood = mf_loop1;
+                    bestWandWoodVerts = vertCount;
+                    bestWandWood = mf;
                 }
             }
 
-            MeshFilter mf_loop2;
-            MeshRenderer mr_loop2;
             // Second pass: every other world-side mesh is hidden, leaving only the chosen one
             // drawn.
-            for (i_filters_loop1 = 0; i_filters_loop1 < filters.Length; i_filters_loop1++)
+            for (int i = 0; i < filters.Length; i++)
             {
-                mf_loop2 = filters[i_filters_loop1];
-                if (mf_loop2 == null || mf_loop2 == bestWandWood)
+                MeshFilter mf = filters[i];
+                if (mf == null || mf == bestWandWood)
                 {
                     continue;
                 }
-                if (attachRoot != null && mf_loop2.transform.IsChildOf(attachRoot))
+                if (attachRoot != null && mf.transform.IsChildOf(attachRoot))
                 {
                     continue;
                 }
-                if (backAttachRoot != null && mf_loop2.transform.IsChildOf(backAttachRoot))
+                if (backAttachRoot != null && mf.transform.IsChildOf(backAttachRoot))
                 {
                     continue;
                 }
 
-                mr_loop2 = mf_loop2.GetComponent<MeshRenderer>();
-                if (mr_loop2 != null)
+                MeshRenderer mr = mf.GetComponent<MeshRenderer>();
+                if (mr != null)
                 {
-                    mr_loop2.enabled = false;
+                    mr.enabled = false;
                 }
             }
 
             if (bestWandWood != null)
             {
                 MeshRenderer wandWoodMr = bestWandWood.GetComponent<MeshRenderer>();
-                Quaternion bR;
-                Vector3 bL;
-                float bS;
-                AlignAndBakeStaffIntoMeshFilter(bestWandWood, wandWoodMr, prefab.transform, staffMesh, staffMat, targetLengthMeters, false, out bR, out bL, out bS);
+                Quaternion bakedRot;
+                Vector3 bakedOffset;
+                float bakedScale;
+                AlignAndBakeStaffIntoMeshFilter(bestWandWood, wandWoodMr, prefab.transform, staffMesh, staffMat, targetLengthMeters, false, out bakedRot, out bakedOffset, out bakedScale);
                 EnsureTransformChainActiveUpTo(bestWandWood.transform, prefab.transform);
             }
             else
@@ -1742,8 +1734,8 @@ namespace NewDualAxesMod
 
                 // Same 0.8 length floor as in AlignAndBakeStaffIntoMeshFilter. No parent scale
                 // applies here because the object sits directly under the prefab.
-                float vanillaLen = Mathf.Max(0.8f, staffMesh.bounds.size.y);
-                float vertexScale = targetLengthMeters / vanillaLen;
+                float staffMeshLength = Mathf.Max(0.8f, staffMesh.bounds.size.y);
+                float vertexScale = targetLengthMeters / staffMeshLength;
                 wandWoodMf.sharedMesh = NewDualAxesPlugin.BakeTransformedMesh(staffMesh, -staffMesh.bounds.center * vertexScale, Quaternion.identity, vertexScale);
                 wandWoodMr.sharedMaterials = new[] { staffMat };
                 wandWoodMr.enabled = true;
@@ -1794,57 +1786,50 @@ namespace NewDualAxesMod
             MeshFilter bestMesh = null;
             int bestVerts = -1;
 
-            int i_loop1;
-            MeshFilter mf_loop1;
-            MeshRenderer mr_loop1;
-            string n_loop1;
-            int v_loop1;
-            for (i_loop1 = 0; i_loop1 < filters.Length; i_loop1++)
+            for (int i = 0; i < filters.Length; i++)
             {
-                mf_loop1 = filters[i_loop1];
-                if (mf_loop1 == null)
+                MeshFilter mf = filters[i];
+                if (mf == null)
                 {
                     continue;
                 }
 
-                mr_loop1 = mf_loop1.GetComponent<MeshRenderer>();
-                if (mr_loop1 == null)
+                MeshRenderer mr = mf.GetComponent<MeshRenderer>();
+                if (mr == null)
                 {
                     continue;
                 }
 
-                n_loop1 = mf_loop1.name.ToLowerInvariant();
-                v_loop1 = mf_loop1.sharedMesh != null ? mf_loop1.sharedMesh.vertexCount : 0;
+                string lowerName = mf.name.ToLowerInvariant();
+                int vertCount = mf.sharedMesh != null ? mf.sharedMesh.vertexCount : 0;
 
                 // Besides effect names, meshes under 16 vertices are hidden and never chosen.
-                if (n_loop1.Contains("glow") || n_loop1.Contains("plane") || n_loop1.Contains("fx") || v_loop1 < 16)
+                if (lowerName.Contains("glow") || lowerName.Contains("plane") || lowerName.Contains("fx") || vertCount < 16)
                 {
-                    mr_loop1.enabled = false;
+                    mr.enabled = false;
                     continue;
                 }
 
-                if (v_loop1 > bestVerts)
+                if (vertCount > bestVerts)
                 {
-                    bestVerts = v_loop1;
-                    bestMesh = mf_loop1;
+                    bestVerts = vertCount;
+                    bestMesh = mf;
                 }
             }
 
-            MeshFilter mf_loop2;
-            MeshRenderer mr_loop2;
             // Every other mesh in the group is hidden. The new staff mesh is the only one drawn.
-            for (i_loop1 = 0; i_loop1 < filters.Length; i_loop1++)
+            for (int i = 0; i < filters.Length; i++)
             {
-                mf_loop2 = filters[i_loop1];
-                if (mf_loop2 == null || mf_loop2 == bestMesh)
+                MeshFilter mf = filters[i];
+                if (mf == null || mf == bestMesh)
                 {
                     continue;
                 }
 
-                mr_loop2 = mf_loop2.GetComponent<MeshRenderer>();
-                if (mr_loop2 != null)
+                MeshRenderer mr = mf.GetComponent<MeshRenderer>();
+                if (mr != null)
                 {
-                    mr_loop2.enabled = false;
+                    mr.enabled = false;
                 }
             }
 
@@ -1867,17 +1852,17 @@ namespace NewDualAxesMod
                 EnsureTransformChainActiveUpTo(bestMesh.transform, groupRoot);
             }
 
-            Quaternion bR;
-            Vector3 bL;
-            float bS;
-            Vector3 centroidLocalOffset = AlignAndBakeStaffIntoMeshFilter(bestMesh, renderer, prefabRoot, staffMesh, staffMat, targetLengthMeters, true, out bR, out bL, out bS);
+            Quaternion bakedRot;
+            Vector3 bakedOffset;
+            float bakedScale;
+            Vector3 glowAnchorOffset = AlignAndBakeStaffIntoMeshFilter(bestMesh, renderer, prefabRoot, staffMesh, staffMat, targetLengthMeters, true, out bakedRot, out bakedOffset, out bakedScale);
 
             Light swingingLight = null;
             // Only the swamp staff gets the swinging chains. Its lantern light, if created,
             // replaces the crown glow below.
             if (prefabName == SwampStaffPrefab && staffMesh != null)
             {
-                SetupSwampCenserDynamicChains(bestMesh, renderer, staffMesh, staffMat, bL, bR, bS, glowColor, isEquippedHand, out swingingLight);
+                SetupSwampCenserDynamicChains(bestMesh, renderer, staffMesh, staffMat, bakedOffset, bakedRot, bakedScale, glowColor, isEquippedHand, out swingingLight);
             }
 
             // The calibrator is added once per group. Its fields are overwritten on each call.
@@ -1898,7 +1883,7 @@ namespace NewDualAxesMod
             {
                 GameObject crownGlowGo = new GameObject("CustomStaffCrownGlow");
                 crownGlowGo.transform.SetParent(bestMesh.transform, false);
-                crownGlowGo.transform.localPosition = centroidLocalOffset;
+                crownGlowGo.transform.localPosition = glowAnchorOffset;
                 Light crownLight = crownGlowGo.AddComponent<Light>();
                 crownLight.type = LightType.Point;
                 crownLight.color = glowColor;
@@ -1936,24 +1921,23 @@ namespace NewDualAxesMod
 
             // Example: a target of 2.13 m under an accumulated scale of 0.5 gives 4.26 local
             // units.
-            float worldLengthMeters = targetLengthMeters / currentAccumulatedScale;
+            float localLength = targetLengthMeters / currentAccumulatedScale;
 
             // The raw mesh's Y extent counts as its length, floored at 0.8 so a tiny or flat mesh
             // cannot produce a huge scale. Example: height 2.0 and 4.26 local units give
             // vertexScale 2.13.
-            float customVanillaLen = Mathf.Max(0.8f, staffMesh.bounds.size.y);
-            float vertexScale = worldLengthMeters / customVanillaLen;
+            float staffMeshLength = Mathf.Max(0.8f, staffMesh.bounds.size.y);
+            float vertexScale = localLength / staffMeshLength;
 
-            Quaternion improvedAlignment = Quaternion.identity;
+            Quaternion alignment = Quaternion.identity;
             Vector3 localOffset = Vector3.zero;
 
-            Mesh generatedMesh = mf.sharedMesh;
-            if (generatedMesh != null)
+            Mesh donorMesh = mf.sharedMesh;
+            if (donorMesh != null)
             {
-                Bounds genB = generatedMesh.bounds;
-                if (genB.size.sqrMagnitude > 0.00000001f)
+                Bounds localB = donorMesh.bounds;
+                if (localB.size.sqrMagnitude > 0.00000001f)
                 {
-                    Bounds localB = generatedMesh.bounds;
                     Vector3 localSize = localB.size;
 
                     int longestAxis = NewDualAxesPlugin.GetLongestAxis(localSize);
@@ -1969,13 +1953,13 @@ namespace NewDualAxesMod
 
                     // This maps the filter's mesh space into its parent's space. The ends of the
                     // donor's longest axis are compared there, by distance from the parent origin.
-                    Matrix4x4 parentToChild = parent.worldToLocalMatrix * mf.transform.localToWorldMatrix;
+                    Matrix4x4 childToParent = parent.worldToLocalMatrix * mf.transform.localToWorldMatrix;
                     Vector3 lAxis = Vector3.zero;
                     lAxis[longestAxis] = 1f;
                     // These are the two ends of the donor mesh along its longest bounds axis,
                     // expressed in parent space.
-                    Vector3 handlePointUp = parentToChild.MultiplyPoint3x4(localB.center + lAxis * (0.5f * localSize[longestAxis]));
-                    Vector3 handlePointDown = parentToChild.MultiplyPoint3x4(localB.center - lAxis * (0.5f * localSize[longestAxis]));
+                    Vector3 handlePointUp = childToParent.MultiplyPoint3x4(localB.center + lAxis * (0.5f * localSize[longestAxis]));
+                    Vector3 handlePointDown = childToParent.MultiplyPoint3x4(localB.center - lAxis * (0.5f * localSize[longestAxis]));
 
                     float handleDir = 1.0f;
                     // For hand or back visuals, the staff's +Y is pointed at whichever end lies
@@ -2000,46 +1984,46 @@ namespace NewDualAxesMod
                     // The staff's +Y goes along the donor's longest axis, with the chosen sign,
                     // and its +Z along the second-longest. The two axes are always different, so
                     // forward and up are never parallel.
-                    improvedAlignment = Quaternion.LookRotation(fAxis, vAxis);
+                    alignment = Quaternion.LookRotation(fAxis, vAxis);
 
                     // This is the parent-space origin seen from the mesh filter, i.e. where the
                     // holding point lands in the filter's mesh space.
-                    Vector3 vanillaCenter = parentToChild.inverse.MultiplyPoint3x4(Vector3.zero);
+                    Vector3 vanillaCenter = childToParent.inverse.MultiplyPoint3x4(Vector3.zero);
                     // A short donor attach mesh, under 1.75× the accumulated scale along its
                     // longest axis, gets grip placement instead. The raw-mesh point (0, 0.22, 0),
                     // scaled and rotated, is put on the holding point.
                     if (isAttachVisual && localSize[longestAxis] < 1.75f * currentAccumulatedScale)
                     {
                         Vector3 handleCenterOffset = new Vector3(0f, 0.22f, 0f);
-                        localOffset = vanillaCenter - improvedAlignment * (handleCenterOffset * vertexScale);
+                        localOffset = vanillaCenter - alignment * (handleCenterOffset * vertexScale);
                     }
                     else
                     {
                         // Otherwise the custom mesh's bounds center is placed on the donor mesh's
                         // bounds center.
-                        Vector3 customCenterLocal = improvedAlignment * (staffMesh.bounds.center * vertexScale);
+                        Vector3 customCenterLocal = alignment * (staffMesh.bounds.center * vertexScale);
                         localOffset = localB.center - customCenterLocal;
                     }
                 }
             }
             else if (isAttachVisual)
             {
-                improvedAlignment = Quaternion.identity;
+                alignment = Quaternion.identity;
                 localOffset = Vector3.zero;
             }
 
-            outRot = improvedAlignment;
+            outRot = alignment;
             outLocalOffset = localOffset;
             outVertexScale = vertexScale;
 
             // This always builds a new mesh from staffMesh. The donor's shared mesh is only
             // replaced on this filter, never edited.
-            Mesh adjustedMesh = NewDualAxesPlugin.BakeTransformedMesh(staffMesh, localOffset, improvedAlignment, vertexScale);
-            Bounds clampedBounds = adjustedMesh.bounds;
+            Mesh adjustedMesh = NewDualAxesPlugin.BakeTransformedMesh(staffMesh, localOffset, alignment, vertexScale);
+            Bounds expandedBounds = adjustedMesh.bounds;
             // Culling uses these bounds. Expand adds 0.5 to the size on each axis, i.e. 0.25 per
             // side, so the mesh is not dropped while still partly in view.
-            clampedBounds.Expand(0.5f);
-            adjustedMesh.bounds = clampedBounds;
+            expandedBounds.Expand(0.5f);
+            adjustedMesh.bounds = expandedBounds;
             mf.sharedMesh = adjustedMesh;
             mr.sharedMaterials = new[] { staffMat };
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
@@ -2049,9 +2033,9 @@ namespace NewDualAxesMod
             // The glow anchor is 84% of the raw mesh's top Y, carried through the same offset,
             // rotation and scale. Example: top Y 2.0 and vertexScale 1 put it 1.68 along the
             // staff's up axis from localOffset.
-            Vector3 customCentroidLocal = new Vector3(0f, staffMesh.bounds.max.y * 0.84f, 0f);
-            Vector3 centroidLocalOffset = localOffset + (improvedAlignment * (customCentroidLocal * vertexScale));
-            return centroidLocalOffset;
+            Vector3 glowAnchorRaw = new Vector3(0f, staffMesh.bounds.max.y * 0.84f, 0f);
+            Vector3 glowAnchorOffset = localOffset + (alignment * (glowAnchorRaw * vertexScale));
+            return glowAnchorOffset;
         }
 
         /// <summary>
@@ -2172,16 +2156,16 @@ namespace NewDualAxesMod
             // below it and the lantern.
             Transform[] lanternBones = new Transform[6];
             Transform parentBone = staffMf.transform;
-            Vector3 prevWorldPos = Vector3.zero;
+            Vector3 prevPivotInMf = Vector3.zero;
 
             for (int c = 0; c < 6; c++)
             {
                 int groupIdx = c + 1;
-                Vector3 worldPivot = customToMf.MultiplyPoint3x4(meshSpacePivots[c]);
+                Vector3 pivotInMf = customToMf.MultiplyPoint3x4(meshSpacePivots[c]);
                 // Children have identity rotation and unit scale, so the pivot difference works
                 // directly as local position. The first node's parent is the staff filter itself,
                 // so its pivot goes in as is.
-                Vector3 localPos = (c == 0) ? worldPivot : (worldPivot - prevWorldPos);
+                Vector3 localPos = (c == 0) ? pivotInMf : (pivotInMf - prevPivotInMf);
 
                 var chainObj = new GameObject(c < 5 ? $"SwampCenserChainLink_{c + 1}" : "SwampCenserLantern_Dynamic");
                 chainObj.transform.SetParent(parentBone, false);
@@ -2193,7 +2177,7 @@ namespace NewDualAxesMod
                 // lanternBones[5] always exists.
                 if (groups[groupIdx].Count >= 3)
                 {
-                    Mesh groupMesh = BuildSubGroupMesh(chainObj.name + "_Mesh", rawVerts, rawNorms, rawUvs, groups[groupIdx], customToMf, worldPivot);
+                    Mesh groupMesh = BuildSubGroupMesh(chainObj.name + "_Mesh", rawVerts, rawNorms, rawUvs, groups[groupIdx], customToMf, pivotInMf);
                     Bounds groupBounds = groupMesh.bounds;
                     groupBounds.Expand(0.35f);
                     groupMesh.bounds = groupBounds;
@@ -2210,7 +2194,7 @@ namespace NewDualAxesMod
                 // first.
                 lanternBones[c] = chainObj.transform;
                 parentBone = chainObj.transform;
-                prevWorldPos = worldPivot;
+                prevPivotInMf = pivotInMf;
             }
 
             // Attach a subtle ember glow inside the swinging lantern
@@ -2218,11 +2202,11 @@ namespace NewDualAxesMod
             {
                 // The light sits at raw point (0.135, 0.825, 0) in the lantern, stored relative to
                 // the lantern node so it swings with it.
-                Vector3 lightWorldPos = customToMf.MultiplyPoint3x4(new Vector3(0.135f, 0.825f, 0f));
+                Vector3 lightPosInMf = customToMf.MultiplyPoint3x4(new Vector3(0.135f, 0.825f, 0f));
                 Vector3 bone5Pos = customToMf.MultiplyPoint3x4(meshSpacePivots[5]);
                 var lightObj = new GameObject("SwampCenserSwingingGlow");
                 lightObj.transform.SetParent(lanternBones[5], false);
-                lightObj.transform.localPosition = lightWorldPos - bone5Pos;
+                lightObj.transform.localPosition = lightPosInMf - bone5Pos;
 
                 Light emberLight = lightObj.AddComponent<Light>();
                 emberLight.type = LightType.Point;
@@ -2246,7 +2230,7 @@ namespace NewDualAxesMod
             // The tail chain hangs from the staff body, not from the lantern.
             List<Transform> tailBones = new List<Transform>(5);
             Transform tailParentBone = staffMf.transform;
-            Vector3 tailPrevWorldPos = Vector3.zero;
+            Vector3 tailPrevPivotInMf = Vector3.zero;
 
             for (int i = 0; i < 5; i++)
             {
@@ -2255,10 +2239,10 @@ namespace NewDualAxesMod
                 // five tail nodes.
                 if (groups[groupIdx].Count < 3) break;
 
-                Vector3 worldPivot = customToMf.MultiplyPoint3x4(tailMeshPivots[i]);
+                Vector3 pivotInMf = customToMf.MultiplyPoint3x4(tailMeshPivots[i]);
                 // As with the upper chain, identity child rotation lets the pivot difference serve
                 // as local position.
-                Vector3 localPos = (i == 0) ? worldPivot : (worldPivot - tailPrevWorldPos);
+                Vector3 localPos = (i == 0) ? pivotInMf : (pivotInMf - tailPrevPivotInMf);
 
                 var chainObj = new GameObject($"SwampSkullTailChain_{i + 1}");
                 chainObj.transform.SetParent(tailParentBone, false);
@@ -2266,7 +2250,7 @@ namespace NewDualAxesMod
                 chainObj.transform.localRotation = Quaternion.identity;
                 chainObj.transform.localScale = Vector3.one;
 
-                Mesh groupMesh = BuildSubGroupMesh(chainObj.name + "_Mesh", rawVerts, rawNorms, rawUvs, groups[groupIdx], customToMf, worldPivot);
+                Mesh groupMesh = BuildSubGroupMesh(chainObj.name + "_Mesh", rawVerts, rawNorms, rawUvs, groups[groupIdx], customToMf, pivotInMf);
                 Bounds groupBounds = groupMesh.bounds;
                 groupBounds.Expand(0.25f);
                 groupMesh.bounds = groupBounds;
@@ -2280,7 +2264,7 @@ namespace NewDualAxesMod
 
                 tailBones.Add(chainObj.transform);
                 tailParentBone = chainObj.transform;
-                tailPrevWorldPos = worldPivot;
+                tailPrevPivotInMf = pivotInMf;
             }
 
             // Register kinematic chain simulator script:
@@ -2330,8 +2314,8 @@ namespace NewDualAxesMod
                 {
                     newIdx = mV.Count;
                     map[orig] = newIdx;
-                    Vector3 wV = customToMf.MultiplyPoint3x4(srcVerts[orig]);
-                    mV.Add(wV - pivotInMf); // Vertices are shifted relative to group custom pivot
+                    Vector3 vertexInMf = customToMf.MultiplyPoint3x4(srcVerts[orig]);
+                    mV.Add(vertexInMf - pivotInMf); // Vertices are shifted relative to group custom pivot
                     mN.Add(norMat.MultiplyVector(srcNorms[orig]).normalized);
                     // A missing or short UV array yields zero UVs instead of an index error.
                     mU.Add(srcUvs != null && orig < srcUvs.Length ? srcUvs[orig] : Vector2.zero);
@@ -2455,10 +2439,9 @@ namespace NewDualAxesMod
         {
             // Quality is clamped to 1–4: 3.0, 3.5, 4.0, 4.5 s. Quality 6 still gives 4.5 s, and 0
             // gives 3.0 s.
-            int qualityValue = Mathf.Max(1, quality);
-            int normalized = Mathf.Clamp(qualityValue, 1, 4);
+            int clampedQuality = Mathf.Clamp(quality, 1, 4);
             // Level 1: 3.0s, Level 2: 3.5s, Level 3: 4.0s, Level 4: 4.5s
-            return 3.0f + 0.5f * (normalized - 1);
+            return 3.0f + 0.5f * (clampedQuality - 1);
         }
 
         internal static float GetMountainRequiredChargeSeconds(ItemDrop.ItemData weapon)
@@ -2685,7 +2668,7 @@ namespace NewDualAxesMod
 
             // Every earlier entry is removed here, so each owner ends with only the new totem.
             // Only totems still alive are despawned.
-            while (myTotems.Count >= 1 && myTotems.Count > 0)
+            while (myTotems.Count > 0)
             {
                 PlainsBloodHarvestTotemZone oldTotem = myTotems[0];
                 myTotems.RemoveAt(0);
