@@ -457,8 +457,7 @@ namespace NewDualAxesMod
 
         private void Update()
         {
-            float dt = Time.deltaTime;
-            m_elapsed += dt;
+            m_elapsed += Time.deltaTime;
             // Emission stops at 1 s. Particles already out live up to 1 s more, past the cloud's
             // 1.45 s end.
             if (!m_stoppedMist && m_elapsed >= 1f)
@@ -580,10 +579,10 @@ namespace NewDualAxesMod
                 {
                     // The clone keeps the shared base hit unchanged. Only its point and direction
                     // are set for this boss.
-                    HitData spd = m_baseHit.Clone();
-                    spd.m_point = bossIgnored.GetCenterPoint();
-                    spd.m_dir = (bossIgnored.transform.position - transform.position).normalized;
-                    bossIgnored.Damage(spd);
+                    HitData bossHit = m_baseHit.Clone();
+                    bossHit.m_point = bossIgnored.GetCenterPoint();
+                    bossHit.m_dir = (bossIgnored.transform.position - transform.position).normalized;
+                    bossIgnored.Damage(bossHit);
                 }
             }
         }

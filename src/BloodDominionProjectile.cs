@@ -50,7 +50,7 @@ namespace NewDualAxesMod
             m_owner = owner;
             // Player owners always use their look direction. The speed is at least 26, which gives
             // about 57 m of reach over 2.2 s.
-            Vector3 dir = (owner is Player) ? ((Player)owner).GetLookDir() : (velocity.sqrMagnitude > 0.01f ? velocity.normalized : transform.forward);
+            Vector3 dir = (owner is Player) ? owner.GetLookDir() : (velocity.sqrMagnitude > 0.01f ? velocity.normalized : transform.forward);
             m_vel = dir * Mathf.Max(26f, velocity.magnitude);
             m_baseHit = hitData;
             // Quality is never below 1. It is passed on to capture and to the cloud.
@@ -147,8 +147,7 @@ namespace NewDualAxesMod
             }
 
             Vector3 fromPos = transform.position;
-            Vector3 stepVec = m_vel * dt;
-            Vector3 endPos = fromPos + stepVec;
+            Vector3 endPos = fromPos + m_vel * dt;
 
             Vector3 delta = endPos - fromPos;
             float distance = delta.magnitude;
@@ -341,8 +340,8 @@ namespace NewDualAxesMod
 
             var col = sputterPs.colorOverLifetime;
             col.enabled = true;
-            Gradient grp = new Gradient();
-            grp.SetKeys(
+            Gradient sputterGradient = new Gradient();
+            sputterGradient.SetKeys(
                 new GradientColorKey[] {
                     new GradientColorKey(new Color(0.92f, 0.08f, 0.14f), 0.0f),
                     new GradientColorKey(new Color(0.68f, 0.03f, 0.07f), 0.55f),
@@ -354,7 +353,7 @@ namespace NewDualAxesMod
                     new GradientAlphaKey(0f, 1f)
                 }
             );
-            col.color = new ParticleSystem.MinMaxGradient(grp);
+            col.color = new ParticleSystem.MinMaxGradient(sputterGradient);
 
             ParticleSystemRenderer sputterRend = splashRoot.GetComponent<ParticleSystemRenderer>();
             if (sputterRend != null)
@@ -403,8 +402,8 @@ namespace NewDualAxesMod
 
             var mistCol = mistPs.colorOverLifetime;
             mistCol.enabled = true;
-            Gradient grm = new Gradient();
-            grm.SetKeys(
+            Gradient mistGradient = new Gradient();
+            mistGradient.SetKeys(
                 new GradientColorKey[] {
                     new GradientColorKey(new Color(0.8f, 0.06f, 0.11f), 0f),
                     new GradientColorKey(new Color(0.42f, 0.02f, 0.05f), 1f)
@@ -415,7 +414,7 @@ namespace NewDualAxesMod
                     new GradientAlphaKey(0f, 1f)
                 }
             );
-            mistCol.color = new ParticleSystem.MinMaxGradient(grm);
+            mistCol.color = new ParticleSystem.MinMaxGradient(mistGradient);
 
             var sizeMod = mistPs.sizeOverLifetime;
             sizeMod.enabled = true;

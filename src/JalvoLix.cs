@@ -45,11 +45,11 @@ namespace NewDualAxesMod
             if (destr is WearNTear wearNTear && wearNTear != null)
             {
                 if (wearNTear.m_health <= 0f || wearNTear.m_health >= 50000f || wearNTear.m_minToolTier > 4) return true;
-                var pc = wearNTear.m_damages;
+                var pieceMods = wearNTear.m_damages;
                 // This blocks only when lightning, chop, pickaxe and blunt are all immune or
                 // ignored. Whenever the piece is not a blocker, one of these four can still be
                 // used.
-                if (IsBlockedModifier(pc.m_lightning) && IsBlockedModifier(pc.m_chop) && IsBlockedModifier(pc.m_pickaxe) && IsBlockedModifier(pc.m_blunt)) return true;
+                if (IsBlockedModifier(pieceMods.m_lightning) && IsBlockedModifier(pieceMods.m_chop) && IsBlockedModifier(pieceMods.m_pickaxe) && IsBlockedModifier(pieceMods.m_blunt)) return true;
                 return false;
             }
             if (destr is Destructible dest && dest != null)
@@ -199,12 +199,12 @@ namespace NewDualAxesMod
                 int quality = weapon != null ? Mathf.Max(1, weapon.m_quality) : 1;
                 // Base damage grows with quality. With the default values, quality 3 gives 150 +
                 // 150 × 2 = 450.
-                float baseBonus = (MagicStavesModule.MountainLightningDamage != null ? MagicStavesModule.MountainLightningDamage.Value : 150f) +
+                float baseDamage = (MagicStavesModule.MountainLightningDamage != null ? MagicStavesModule.MountainLightningDamage.Value : 150f) +
                                     (MagicStavesModule.MountainLightningPerLevel != null ? MagicStavesModule.MountainLightningPerLevel.Value : 150f) * (quality - 1);
-                float cgb = owner.GetSkillFactor(Skills.SkillType.ElementalMagic);
+                float skillFactor = owner.GetSkillFactor(Skills.SkillType.ElementalMagic);
                 // With a skill factor of 0.5 the multiplier is 1.1, so 450 becomes 495.
-                float mult = 1f + 0.2f * cgb;
-                float dmg = baseBonus * mult;
+                float mult = 1f + 0.2f * skillFactor;
+                float dmg = baseDamage * mult;
                 HitData.DamageTypes bonusEnchant = MagicStavesModule.GetBonusEnchantDamages(weapon);
                 // The enchant bonus is scaled by the same skill multiplier as the base damage.
                 bonusEnchant.Modify(mult);
@@ -257,7 +257,7 @@ namespace NewDualAxesMod
                     destr.Damage(beamHit);
                     anyConnection = true;
 
-                    MagicStavesModule.SpawnImpactBurstLight(bhPt, new UnityEngine.Color(0.55f, 0.92f, 1f, 1f), 4.5f, 2f, 0.25f);
+                    MagicStavesModule.SpawnImpactBurstLight(bhPt, new Color(0.55f, 0.92f, 1f, 1f), 4.5f, 2f, 0.25f);
                 }
                 // Skill is raised once per shot, and only if at least one target was damaged.
                 if (anyConnection) owner.RaiseSkill(Skills.SkillType.ElementalMagic, 2f);
@@ -414,21 +414,21 @@ namespace NewDualAxesMod
             Vector3 axis = (m_end - m_start).normalized;
             // Builds two axes at right angles to the beam for the jitter. A vertical beam gives a
             // zero cross product, so it falls back to the right axis.
-            Vector3 up = Vector3.Cross(axis, Vector3.up);
-            if (up.sqrMagnitude < 0.001f)
-                up = Vector3.right;
-            up.Normalize();
-            Vector3 side = Vector3.Cross(up, axis).normalized;
+            Vector3 lateralAxis = Vector3.Cross(axis, Vector3.up);
+            if (lateralAxis.sqrMagnitude < 0.001f)
+                lateralAxis = Vector3.right;
+            lateralAxis.Normalize();
+            Vector3 normalAxis = Vector3.Cross(lateralAxis, axis).normalized;
 
             for (int i = 0; i <= segs; i++)
             {
-                float t = (float)i / (float)segs;
+                float t = (float)i / segs;
                 Vector3 basePt = Vector3.Lerp(m_start, m_end, t);
                 // The endpoints stay fixed so the arc always meets the start and end.
                 if (i > 0 && i < segs)
                 {
                     float amp = 0.3f * ampScale;
-                    basePt += up * UnityEngine.Random.Range(-amp, amp) + side * UnityEngine.Random.Range(-amp, amp);
+                    basePt += lateralAxis * UnityEngine.Random.Range(-amp, amp) + normalAxis * UnityEngine.Random.Range(-amp, amp);
                 }
                 m_jaggedArc.SetPosition(i, basePt);
             }
@@ -549,13 +549,13 @@ namespace NewDualAxesMod
             }
 
             Quaternion deployRot = Quaternion.identity;
-            Vector3 lookAway = owner.transform.position - targetPos;
-            lookAway.y = 0;
+            Vector3 toOwner = owner.transform.position - targetPos;
+            toOwner.y = 0;
             // The totem faces away from the owner. Within 0.1 m horizontally it keeps the identity
             // rotation.
-            if (lookAway.sqrMagnitude > 0.01f)
+            if (toOwner.sqrMagnitude > 0.01f)
             {
-                deployRot = Quaternion.LookRotation(-lookAway.normalized, Vector3.up);
+                deployRot = Quaternion.LookRotation(-toOwner.normalized, Vector3.up);
             }
 
             int quality = (weapon != null) ? Mathf.Max(1, weapon.m_quality) : 1;

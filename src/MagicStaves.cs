@@ -203,22 +203,22 @@ namespace NewDualAxesMod
             main.maxParticles = Mathf.RoundToInt(135f * Mathf.Sqrt(scaleSq));
             main.gravityModifier = new ParticleSystem.MinMaxCurve(-0.06f);
 
-            var chEm = m_billowSmokePs.emission;
-            chEm.rateOverTime = new ParticleSystem.MinMaxCurve(30f * Mathf.Sqrt(scaleSq));
-            chEm.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)Mathf.RoundToInt(22f * Mathf.Sqrt(scaleSq))) });
+            var billowEm = m_billowSmokePs.emission;
+            billowEm.rateOverTime = new ParticleSystem.MinMaxCurve(30f * Mathf.Sqrt(scaleSq));
+            billowEm.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)Mathf.RoundToInt(22f * Mathf.Sqrt(scaleSq))) });
 
-            var chShape = m_billowSmokePs.shape;
-            chShape.shapeType = ParticleSystemShapeType.Hemisphere;
-            chShape.radius = Mathf.Max(0.8f, m_radius - 0.65f);
-            chShape.radiusThickness = 1f;
+            var billowShape = m_billowSmokePs.shape;
+            billowShape.shapeType = ParticleSystemShapeType.Hemisphere;
+            billowShape.radius = Mathf.Max(0.8f, m_radius - 0.65f);
+            billowShape.radiusThickness = 1f;
             // Flattens the hemisphere into a low dome.
-            chShape.scale = new Vector3(1f, 0.32f, 1f);
+            billowShape.scale = new Vector3(1f, 0.32f, 1f);
 
-            var chVel = m_billowSmokePs.velocityOverLifetime;
-            chVel.enabled = true;
-            chVel.space = ParticleSystemSimulationSpace.Local;
-            chVel.orbitalY = new ParticleSystem.MinMaxCurve(0.22f, 0.48f);
-            chVel.y = new ParticleSystem.MinMaxCurve(0.25f, 0.65f);
+            var billowVel = m_billowSmokePs.velocityOverLifetime;
+            billowVel.enabled = true;
+            billowVel.space = ParticleSystemSimulationSpace.Local;
+            billowVel.orbitalY = new ParticleSystem.MinMaxCurve(0.22f, 0.48f);
+            billowVel.y = new ParticleSystem.MinMaxCurve(0.25f, 0.65f);
 
             var billowCol = m_billowSmokePs.colorOverLifetime;
             billowCol.enabled = true;
@@ -226,22 +226,22 @@ namespace NewDualAxesMod
                 new Color(0.23f, 0.84f, 0.48f, 0.4f),
                 new Color(0.13f, 0.66f, 0.34f, 0.25f));
 
-            var chSz = m_billowSmokePs.sizeOverLifetime;
-            chSz.enabled = true;
-            chSz.size = new ParticleSystem.MinMaxCurve(1f, sizeCurve);
+            var billowSize = m_billowSmokePs.sizeOverLifetime;
+            billowSize.enabled = true;
+            billowSize.size = new ParticleSystem.MinMaxCurve(1f, sizeCurve);
 
-            var chRot = m_billowSmokePs.rotationOverLifetime;
-            chRot.enabled = true;
-            chRot.z = new ParticleSystem.MinMaxCurve(-0.65f, 0.65f);
+            var billowRot = m_billowSmokePs.rotationOverLifetime;
+            billowRot.enabled = true;
+            billowRot.z = new ParticleSystem.MinMaxCurve(-0.65f, 0.65f);
 
-            ParticleSystemRenderer chRend = billow.GetComponent<ParticleSystemRenderer>();
-            if (chRend != null)
+            ParticleSystemRenderer billowRend = billow.GetComponent<ParticleSystemRenderer>();
+            if (billowRend != null)
             {
-                chRend.sharedMaterial = smokeMat;
-                chRend.renderMode = ParticleSystemRenderMode.Billboard;
-                chRend.sortMode = ParticleSystemSortMode.Distance;
-                chRend.shadowCastingMode = ShadowCastingMode.Off;
-                chRend.receiveShadows = false;
+                billowRend.sharedMaterial = smokeMat;
+                billowRend.renderMode = ParticleSystemRenderMode.Billboard;
+                billowRend.sortMode = ParticleSystemSortMode.Distance;
+                billowRend.shadowCastingMode = ShadowCastingMode.Off;
+                billowRend.receiveShadows = false;
             }
             m_billowSmokePs.Play();
 
@@ -511,14 +511,14 @@ namespace NewDualAxesMod
                     float arcWidth = Mathf.Lerp(0.018f, 0.055f, charge);
                     m_arcRenderer.startWidth = arcWidth;
                     m_arcRenderer.endWidth = arcWidth;
-                    for (int rpt = 0; rpt < 8; rpt++)
+                    for (int i = 0; i < 8; i++)
                     {
-                        float t = rpt / 7f;
+                        float t = i / 7f;
                         float x = Mathf.Lerp(-0.11f, 0.11f, t);
                         // Endpoints stay on the prong line. Inner points jitter more with charge,
                         // up to ±0.0675 at full charge, and are re-rolled every frame.
-                        float y = (rpt == 0 || rpt == 7) ? 0f : Random.Range(-0.045f, 0.045f) * (0.5f + charge);
-                        m_arcRenderer.SetPosition(rpt, new Vector3(x, y, Random.Range(-0.03f, 0.03f)));
+                        float y = (i == 0 || i == 7) ? 0f : Random.Range(-0.045f, 0.045f) * (0.5f + charge);
+                        m_arcRenderer.SetPosition(i, new Vector3(x, y, Random.Range(-0.03f, 0.03f)));
                     }
                 }
             }

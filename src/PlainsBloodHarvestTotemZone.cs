@@ -11,7 +11,7 @@ namespace NewDualAxesMod
         bool m_alive = true;
         float m_duration = 15f;
         const float AuraRefreshInterval = 0.15f;
-        float m_radius = 12f;
+        float m_radius = MagicStavesModule.PlainsTotemZoneRadius;
         ZNetView m_nview;
         bool m_visualsBuilt;
         Character m_owner;
@@ -23,7 +23,7 @@ namespace NewDualAxesMod
         ParticleSystem m_bloodRainPs;
         ParticleSystem m_bloodSplashMistPs;
         Light m_orbLight;
-        Vector3 m_orbWorldOffset = new Vector3(0f, 0.98f, 0f);
+        Vector3 m_orbLocalOffset = new Vector3(0f, 0.98f, 0f);
         bool m_stoppedRain;
 
         /// <summary>
@@ -35,7 +35,7 @@ namespace NewDualAxesMod
         void Awake()
         {
             m_nview = GetComponent<ZNetView>();
-            if (null != m_nview && m_nview.IsValid())
+            if (m_nview != null && m_nview.IsValid())
             {
                 // The owner is set up through Init, which also writes the duration into the ZDO;
                 // only other clients continue past this point.
@@ -122,16 +122,16 @@ namespace NewDualAxesMod
                 return;
             m_visualsBuilt = true;
 
-            var o = new GameObject("PlainsHarvestTotem_Model");
-            o.transform.SetParent(transform, false);
-            m_visualMeshTransform = o.transform;
+            var modelGo = new GameObject("PlainsHarvestTotem_Model");
+            modelGo.transform.SetParent(transform, false);
+            m_visualMeshTransform = modelGo.transform;
 
             // The mesh is optional; without it the field still shows rain, mist and light.
             if (MagicStavesModule.s_plainsTotemMesh != null && MagicStavesModule.s_plainsTotemMat != null)
             {
-                var mf = o.AddComponent<MeshFilter>();
+                var mf = modelGo.AddComponent<MeshFilter>();
                 mf.sharedMesh = MagicStavesModule.s_plainsTotemMesh;
-                var mr = o.AddComponent<MeshRenderer>();
+                var mr = modelGo.AddComponent<MeshRenderer>();
                 mr.sharedMaterial = MagicStavesModule.s_plainsTotemMat;
             }
 
@@ -166,7 +166,7 @@ namespace NewDualAxesMod
             var em = m_bloodRainPs.emission;
             em.rateOverTime = 890f;
             // The burst at time 0 fills the field at once instead of building up over a lifetime.
-            em.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)235) });
+            em.SetBursts(new[] { new ParticleSystem.Burst(0f, 235) });
 
             var shape = m_bloodRainPs.shape;
             shape.shapeType = ParticleSystemShapeType.Circle;
@@ -268,7 +268,7 @@ namespace NewDualAxesMod
 
             var orbGo = new GameObject("TotemBloodOrbLight");
             orbGo.transform.SetParent(transform, false);
-            orbGo.transform.localPosition = m_orbWorldOffset;
+            orbGo.transform.localPosition = m_orbLocalOffset;
             m_orbLight = orbGo.AddComponent<Light>();
             m_orbLight.type = LightType.Point;
             m_orbLight.color = new Color(1f, 0.12f, 0.18f, 1f);

@@ -225,13 +225,13 @@ namespace NewDualAxesMod
             // Keep the raw hit point for the zone, while the cloud itself is snapped to the ground
             // below.
             Vector3 impactPos = pos;
-            RaycastHit gh;
+            RaycastHit groundHit;
             int mask = LayerMask.GetMask("terrain", "Default", "static_solid", "piece");
             // The ray starts 1.5 m up and reaches 5 m, so it finds ground up to 3.5 m below the
             // hit. The cloud is set 0.15 m above that ground.
-            if (Physics.Raycast(pos + Vector3.up * 1.5f, Vector3.down, out gh, 5f, mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(pos + Vector3.up * 1.5f, Vector3.down, out groundHit, 5f, mask, QueryTriggerInteraction.Ignore))
             {
-                pos = gh.point + Vector3.up * 0.15f;
+                pos = groundHit.point + Vector3.up * 0.15f;
             }
 
             GameObject cloudObj;
@@ -308,7 +308,7 @@ namespace NewDualAxesMod
             ParticleSystem.EmissionModule bangEmission = bang.emission;
             bangEmission.rateOverTime = new ParticleSystem.MinMaxCurve(0f);
             // No steady emission, only one burst of 34, which stays under the cap of 60.
-            bangEmission.SetBursts(new ParticleSystem.Burst[] { new ParticleSystem.Burst(0f, (short)34) });
+            bangEmission.SetBursts(new ParticleSystem.Burst[] { new ParticleSystem.Burst(0f, 34) });
 
             ParticleSystem.ShapeModule bangShape = bang.shape;
             bangShape.shapeType = ParticleSystemShapeType.Hemisphere;
@@ -382,7 +382,7 @@ namespace NewDualAxesMod
 
             ParticleSystem.EmissionModule sparkEmission = spark.emission;
             sparkEmission.rateOverTime = new ParticleSystem.MinMaxCurve(0f);
-            sparkEmission.SetBursts(new ParticleSystem.Burst[] { new ParticleSystem.Burst(0f, (short)28) });
+            sparkEmission.SetBursts(new ParticleSystem.Burst[] { new ParticleSystem.Burst(0f, 28) });
 
             ParticleSystem.ShapeModule sparkShape = spark.shape;
             sparkShape.shapeType = ParticleSystemShapeType.Hemisphere;

@@ -24,7 +24,7 @@ namespace NewDualAxesMod
         /// This limit is shown in the tooltip. At the minimum speed of 22 it is covered in about
         /// 0.95 s.
         /// </summary>
-        private const float MaxFlightDistance = 21.0f;
+        private const float MaxFlightDistance = MagicStavesModule.MeadowsWindFlightRange;
         
         private ZNetView m_nview;
         private bool m_visualsBuilt;
@@ -65,7 +65,7 @@ namespace NewDualAxesMod
             Vector3 dir = velocity.sqrMagnitude > 0.01f ? velocity.normalized : (owner != null ? owner.GetLookDir() : transform.forward);
             if (owner is Player)
             {
-                dir = ((Player)owner).GetLookDir();
+                dir = owner.GetLookDir();
             }
             
             // For example, velocity 15 gives speed 22, and velocity 30 keeps 30.
