@@ -48,7 +48,7 @@ namespace NewDualAxesMod
             // Scale is reset to one. The per-hand matrices are built from TargetWorldLength and
             // the bone's world scale, so any leftover scale on this object would stack on top of
             // them.
-            base.transform.localScale = Vector3.one;
+            transform.localScale = Vector3.one;
             Transform[] bones = existingSkinned.bones;
             Matrix4x4[] bind = existingSkinned.sharedMesh.bindposes;
             if (bones!=null && bind!=null && RightMesh!=null && LeftMesh!=null)

@@ -138,8 +138,7 @@ namespace NewDualAxesMod
             // Each key matches a $ token used in the registration calls, minus the leading $.
             var loc = LocalizationManager.Instance.GetLocalization();
 
-            string en = "English";
-            loc.AddTranslation(ref en, new Dictionary<string, string>
+            loc.AddTranslation("English", new Dictionary<string, string>
             {
                 { "item_food_stuffedneck", "Mushroom-Stuffed Neck Tail" },
                 { "item_food_stuffedneck_desc", "A juicy grilled neck tail split along the ridge and stuffed with forest red mushrooms and glowing yellow cave-caps." },
@@ -154,8 +153,7 @@ namespace NewDualAxesMod
                 { "item_food_plainstart_desc", "A crisp barley-flour tart filled with golden cloudberry jam and crowned with two crossed emerald Deathsquito stingers." }
             });
 
-            string ru = "Russian";
-            loc.AddTranslation(ref ru, new Dictionary<string, string>
+            loc.AddTranslation("Russian", new Dictionary<string, string>
             {
                 { "item_food_stuffedneck", "Никс, фаршированный грибами" },
                 { "item_food_stuffedneck_desc", "Сочный жареный хвост никса, надрезанный вдоль гребня и щедро нашпигованный лесными красными и светящимися жёлтыми грибами." },
@@ -608,8 +606,8 @@ namespace NewDualAxesMod
                 if (skipSubtree != null && c.transform.IsChildOf(skipSubtree)) continue;
 
                 touched = true;
-                float invScale = NewDualAxesPlugin.GetRelativeScaleMagnitude(c.transform, root.transform);
-                if (invScale < 0.00001f) invScale = 1f;
+                float relativeScale = NewDualAxesPlugin.GetRelativeScaleMagnitude(c.transform, root.transform);
+                if (relativeScale < 0.00001f) relativeScale = 1f;
 
                 // Non-root colliders are moved to the root origin, so a prefab-space center fits
                 // them. The root collider keeps its own transform.
@@ -623,11 +621,11 @@ namespace NewDualAxesMod
                 // relative to root to keep the world size. Minimum sizes are 0.24 x 0.12 x 0.24.
                 // Example: a dish 0.1 high on a child scaled 2 gets a local height of 0.12 / 2 =
                 // 0.06.
-                c.center = dishBounds.center / invScale;
+                c.center = dishBounds.center / relativeScale;
                 c.size = new Vector3(
-                    Mathf.Max(0.24f, dishBounds.size.x) / invScale,
-                    Mathf.Max(0.12f, dishBounds.size.y) / invScale,
-                    Mathf.Max(0.24f, dishBounds.size.z) / invScale);
+                    Mathf.Max(0.24f, dishBounds.size.x) / relativeScale,
+                    Mathf.Max(0.12f, dishBounds.size.y) / relativeScale,
+                    Mathf.Max(0.24f, dishBounds.size.z) / relativeScale);
             }
 
             // Used only when no box was resized (none existed, or all sat in the skipped subtree).

@@ -600,8 +600,7 @@ namespace NewDualAxesMod
                 {
                     continue;
                 }
-                object v = f.GetValue(h);
-                ItemDrop.ItemData item = v as ItemDrop.ItemData;
+                ItemDrop.ItemData item = f.GetValue(h) as ItemDrop.ItemData;
                 if (item == null || item.m_dropPrefab != null)
                 {
                     continue;

@@ -232,8 +232,7 @@ namespace NewDualAxesMod
             // Keys must match the $ tokens used by the items, the status effect and the messages.
             // The numbers in these texts are fixed and do not follow the config values.
             CustomLocalization localization = LocalizationManager.Instance.GetLocalization();
-            string lang = "English";
-            localization.AddTranslation(lang, new Dictionary<string, string>
+            localization.AddTranslation("English", new Dictionary<string, string>
             {
                 { "item_part_windcrystal", "Wind Crystal Shard" },
                 { "item_part_windcrystal_desc", "A sky-blue quartz shard humming with restless gusts. Found in abandoned Meadows dwellings; one of three parts of the Staff of Whispering Wind." },
@@ -260,8 +259,7 @@ namespace NewDualAxesMod
                 { "msg_mtn_fizzle", "Charge aborted! Hold until 100% charged" }
             });
 
-            string ruLang = "Russian";
-            localization.AddTranslation(ruLang, new Dictionary<string, string>
+            localization.AddTranslation("Russian", new Dictionary<string, string>
             {
                 { "item_part_windcrystal", "Осколок Кристалла Ветра" },
                 { "item_part_windcrystal_desc", "Небесно-голубой осколок кварца, в котором поёт ветер Лугов. Находится в сундуках заброшенных построек — одна из трёх частей Посоха Шепчущего Ветра." },

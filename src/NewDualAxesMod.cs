@@ -1,7 +1,7 @@
 namespace NewDualAxesMod
 {
     // -------------------------------------------------------------------------
-    // Feature 1: Meadows treasure chests can roll one extra staff part.
+    // Meadows treasure chests can roll one extra staff part.
     // -------------------------------------------------------------------------
     [HarmonyLib.HarmonyPatch(typeof(global::Container), "AddDefaultItems")]
     public static class Container_AddDefaultItems_MeadowsParts_Patch
@@ -54,7 +54,7 @@ namespace NewDualAxesMod
     }
 
     // -------------------------------------------------------------------------
-    // Feature 2: Custom Mountain Railgun draw time + Eitr gating.
+    // Custom Mountain Railgun draw time + Eitr gating.
     // -------------------------------------------------------------------------
     [HarmonyLib.HarmonyPatch(typeof(global::Humanoid), "GetAttackDrawPercentage")]
     public static class Humanoid_GetAttackDrawPercentage_Mountain_Patch
@@ -190,7 +190,7 @@ namespace NewDualAxesMod
 
                     // Drops the attack and sets the draw time to -1. The draw-percentage patch
                     // reports any non-positive draw time as 0, so the next hold starts from zero.
-                    __instance.StartAttack((global::Character)null, false); // immediately abort the attack
+                    __instance.StartAttack(null, false); // immediately abort the attack
                     ___m_attackDrawTime = -1f;                              // reset the charge
                     s_firedReadyAnim = false;
                     return false;                                           // Abort original method execution
@@ -198,7 +198,7 @@ namespace NewDualAxesMod
                 else if (___m_attackDrawTime == 0f && !__instance.InAttack())
                 {
                     // On the first press with no Eitr, the cast is not allowed to start at all
-                    if ((ZInput.GetButton("Attack") || ZInput.GetButton("JoyAttack")))
+                    if (ZInput.GetButton("Attack") || ZInput.GetButton("JoyAttack"))
                     {
                         if (__instance == global::Player.m_localPlayer && global::Hud.instance != null) { global::Hud.instance.EitrBarEmptyFlash(); }
                         // Leaving -1 means later frames of this press skip this branch. The cycle
@@ -276,7 +276,7 @@ namespace NewDualAxesMod
     }
 
     // -------------------------------------------------------------------------
-    // Feature 3: Miasma-afflicted targets lose their resistances.
+    // Miasma-afflicted targets lose their resistances.
     // -------------------------------------------------------------------------
     [HarmonyLib.HarmonyPatch(typeof(global::Character), "GetDamageModifiers")]
     public static class Character_GetDamageModifiers_SwampMiasma_Patch
@@ -332,7 +332,7 @@ namespace NewDualAxesMod
     }
 
     // -------------------------------------------------------------------------
-// Feature 4: Blood Dominion Seconds timer display over target unit health bar.
+// Blood Dominion Seconds timer display over target unit health bar.
 // Dual injection path: local host cache scan + HoverName suffix.
 // -------------------------------------------------------------------------
     [HarmonyLib.HarmonyPatch(typeof(global::Character), "GetHoverName")]
@@ -467,10 +467,10 @@ namespace NewDualAxesMod
             // skipped, not removed.
             for (int i = MagicStavesModule.s_allActiveDominions.Count - 1; i >= 0; i--)
             {
-                BloodDominionMinion hook = MagicStavesModule.s_allActiveDominions[i];
-                if (hook == null || !hook.IsActiveDominion || hook.TargetCharacter == null || hook.TargetCharacter.IsDead())
+                BloodDominionMinion dominion = MagicStavesModule.s_allActiveDominions[i];
+                if (dominion == null || !dominion.IsActiveDominion || dominion.TargetCharacter == null || dominion.TargetCharacter.IsDead())
                 {
-                    if (hook == null || !hook.IsActiveDominion)
+                    if (dominion == null || !dominion.IsActiveDominion)
                     {
                         MagicStavesModule.s_allActiveDominions.RemoveAt(i);
                     }
@@ -478,17 +478,17 @@ namespace NewDualAxesMod
                 }
 
                 // Keep enemies visible if they are within reasonable engagement radius (32 meters).
-                if (UnityEngine.Vector3.Distance(player.transform.position, hook.TargetCharacter.transform.position) > 32f) { continue; }
+                if (UnityEngine.Vector3.Distance(player.transform.position, dominion.TargetCharacter.transform.position) > 32f) { continue; }
 
                 // A HUD is created for a dominated target that does not have one yet.
-                if (!hudsDict.Contains(hook.TargetCharacter) && s_showHudMethod != null)
+                if (!hudsDict.Contains(dominion.TargetCharacter) && s_showHudMethod != null)
                 {
-                    s_showHudMethod.Invoke(__instance, new object[] { hook.TargetCharacter, false });
+                    s_showHudMethod.Invoke(__instance, new object[] { dominion.TargetCharacter, false });
                 }
 
-                if (hudsDict.Contains(hook.TargetCharacter))
+                if (hudsDict.Contains(dominion.TargetCharacter))
                 {
-                    object hudData = hudsDict[hook.TargetCharacter];
+                    object hudData = hudsDict[dominion.TargetCharacter];
                     if (hudData != null)
                     {
                         // Setting the hover timer to 0 on every update is what keeps the dominated
@@ -501,7 +501,7 @@ namespace NewDualAxesMod
     }
 
     // -------------------------------------------------------------------------
-    // Feature 5: Plains field effects.
+    // Plains field effects.
     // - Slowed enemies move 40% slower.
     // - Buffed players pay 30% less eitr and 30% less health.
     // -------------------------------------------------------------------------

@@ -156,8 +156,7 @@ namespace NewDualAxesMod
         {
             CustomLocalization loc = LocalizationManager.Instance.GetLocalization();
 
-            string enUS = "English";
-            loc.AddTranslation(ref enUS, new System.Collections.Generic.Dictionary<string, string>
+            loc.AddTranslation("English", new System.Collections.Generic.Dictionary<string, string>
             {
                 { "item_axedual_swamp", "Bogroot Twin Axes" },
                 { "item_axedual_swamp_desc", "An asymmetric pair of Swamp war-axes: a rune-etched forged iron blade for the off-hand and a cursed Draugr axe bound in living bog roots dripping with toxic guck." },
@@ -165,8 +164,7 @@ namespace NewDualAxesMod
                 { "item_axedual_plains_desc", "Brutal Fuling Berserker twin war-axes forged from dark emerald Black Metal, armed with armor-splitting back-spikes and studded with predator fangs." }
             });
 
-            string ruRU = "Russian";
-            loc.AddTranslation(ref ruRU, new System.Collections.Generic.Dictionary<string, string>
+            loc.AddTranslation("Russian", new System.Collections.Generic.Dictionary<string, string>
             {
                 { "item_axedual_swamp", "Корнерубы Топей" },
                 { "item_axedual_swamp_desc", "Асимметричная пара болотных топоров: кованая железная секира со скандинавскими рунами для левой руки и проклятое лезвие драугров на живом корневище, сочащееся ядовитой слизью." },

@@ -49,12 +49,12 @@ namespace NewDualAxesMod
             }
 
             Vector3 worldScale = TargetFilter.transform.lossyScale;
-            Bounds localSize = TargetFilter.sharedMesh.bounds;
+            Bounds localBounds = TargetFilter.sharedMesh.bounds;
             // Each mesh axis loses boundsPadMargin, floored at 0.01.
             Vector3 paddedSize = new Vector3(
-                Mathf.Max(0.01f, localSize.size.x - boundsPadMargin),
-                Mathf.Max(0.01f, localSize.size.y - boundsPadMargin),
-                Mathf.Max(0.01f, localSize.size.z - boundsPadMargin)
+                Mathf.Max(0.01f, localBounds.size.x - boundsPadMargin),
+                Mathf.Max(0.01f, localBounds.size.y - boundsPadMargin),
+                Mathf.Max(0.01f, localBounds.size.z - boundsPadMargin)
             );
             Vector3 compensatedSize = new Vector3(
                 Mathf.Abs(worldScale.x) * paddedSize.x,

@@ -35,7 +35,7 @@ namespace NewDualAxesMod
                 Destroy(gameObject);
                 return;
             }
-            if (null != m_light)
+            if (m_light != null)
                 m_light.intensity = m_startIntensity * (1f - m_t / m_duration);
         }
     }
